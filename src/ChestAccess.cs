@@ -121,3 +121,5 @@ static class ChestHoverHooks
             Containers.Zdo(__instance) != null && Containers.Ordinary(__instance) ? original + ChestAccess.Hover(__instance) : original, original);
     }
 }
+
+internal enum ChestUse { Owner, Players, Consumers, Everyone }

@@ -229,7 +229,7 @@ namespace ValheimUnified
             var mode = Settings.Get<DepositControls>("QuickDeposit", "ControlMode");
             // With quick deposit off, the native buttons return and only the access toggle stays,
             // at the footer position.
-            if (!(Modules.Active("QuickDeposit") && mode != DepositControls.Hidden))
+            if (!(Modules.Active("QuickDeposit") && mode != DepositControls.Hotkeys))
             {
                 RestoreNative();
                 deposit?.Destroy(); deposit = null;

@@ -4,7 +4,6 @@ using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
-using Random = UnityEngine.Random;
 using Splatform;
 
 namespace ValheimUnified

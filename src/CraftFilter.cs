@@ -6,7 +6,6 @@ using HarmonyLib;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Localization = global::Localization;
 
 namespace ValheimUnified;
 
@@ -513,3 +512,7 @@ internal static class CraftFilterHooks
         => Modules.Run("CraftingFilter",
             () => CraftFilter.SortRows(__instance));
 }
+
+internal enum CraftFilterView { Dropdown, Icons }
+internal enum CraftCategoryMode { AdminMenu, GameTypes }
+internal enum CraftRecipeOrder { SpawnerName = 0, Native }

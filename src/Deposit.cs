@@ -198,4 +198,5 @@ namespace ValheimUnified
             Reset();
         }
     }
+    internal enum DepositControls { Hotkeys, Buttons, Both }
 }

@@ -1,5 +1,4 @@
 using System.Linq;
-using Skills = global::Skills;
 using UnityEngine;
 
 namespace ValheimUnified;

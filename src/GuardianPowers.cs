@@ -193,4 +193,5 @@ namespace ValheimUnified
             p.m_guardianPowerCooldown = cd;
         }
     }
+    internal enum PowerMode { Vanilla, AllAtOnce, Passive, PassiveAll, Off }
 }

@@ -244,4 +244,6 @@ namespace ValheimUnified
             tried.Clear();
         }
     }
+    internal enum ButtonAppearance { WelvotraPng, BuiltIn }
+    internal enum InventoryGlyph { TakeAll, NativeMatching, StoreAll, StoreMatching, Nearby, Restock, Sort, Access }
 }

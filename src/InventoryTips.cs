@@ -13,7 +13,7 @@ namespace ValheimUnified
             Utils.FindChild(tip.m_tooltipPrefab.transform, "Topic") &&
             Utils.FindChild(tip.m_tooltipPrefab.transform, "Text");
 
-        internal static UnityEngine.GameObject Template(InventoryGui gui, UnityEngine.UI.Button button)
+        internal static UnityEngine.GameObject Template(InventoryGui gui, UnityEngine.UI.Button button = null)
         {
             // The grid's cell template comes first so item tips look like the inventory's own; a
             // cell tooltip without "Topic" and "Text" falls through to the rest.

@@ -209,4 +209,5 @@ namespace ValheimUnified
             foreach (var entry in tokens) Write(table, entry.Key, entry.Value);
         }
     }
+    internal enum ModLanguage { Auto, English, Russian }
 }

@@ -118,12 +118,12 @@ static class Lease
         if (command == "Grant" || command == "Deny")
         {
             string reason = packet.ReadString();
-            bool final = packet.ReadBool();
+            bool isFinal = packet.ReadBool();
             // Replies are accepted only from the peer last asked. Replies for forgotten or
             // retargeted requests are ignored.
             if (!asks.TryGetValue(id, out Ask ask) || ask.Target != sender) return;
             if (command == "Grant") ask.Granted = true;
-            else if (final) { ask.Failure = reason.Length > 0 && reason.Length < 200 ? reason : Lang.L("Сундук недоступен."); ask.FailedAt = Time.unscaledTime; }
+            else if (isFinal) { ask.Failure = reason.Length > 0 && reason.Length < 200 ? reason : Lang.L("Сундук недоступен."); ask.FailedAt = Time.unscaledTime; }
             else ask.Sent = Time.unscaledTime - Resend + 0.3f; // recheck shortly
             return;
         }
@@ -172,7 +172,7 @@ static class Lease
         { final = false; return Lang.L("Персонаж ещё не синхронизирован."); }
         if (!c.CheckAccess(player)) return Lang.L("Приватный сундук другого игрока.");
         if (!Network.Ward(c.transform.position, player)) return Lang.L("Доступ запрещён оберегом.");
-        if (purpose == LeasePurpose.Take)
+        if (purpose == LeasePurpose.Use)
         {
             if (!Modules.Active("NearbyResources")) return Lang.L("Ресурсы из сундуков выключены.");
             if (!ChestAccess.PlayerAllowed(c, player)) return Lang.L("Режим сундука запрещает этому игроку брать предметы.");
@@ -185,3 +185,6 @@ static class Lease
         return null;
     }
 }
+
+internal enum LeaseState { Ready, Waiting, Failed }
+internal enum LeasePurpose { Use, Store, Feed }

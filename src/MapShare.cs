@@ -363,3 +363,5 @@ internal static class MapHooks
     [HarmonyPostfix,HarmonyPatch(typeof(Minimap),nameof(Minimap.Explore),new Type[]{typeof(int),typeof(int)})]
     private static void Explore(Minimap __instance,int x,int y,bool __result){Modules.Run("SharedMap",()=>MapShare.Add(__instance,x,y,__result));}
 }
+
+internal enum MapSharingMode { Continuous = 0, OnRequest }

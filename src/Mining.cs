@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using UnityEngine;
 
 namespace ValheimUnified
@@ -82,6 +83,28 @@ namespace ValheimUnified
                 queue.Enqueue(() => { if (mine && mine.m_nview.IsValid() && mine.m_nview.IsOwner()) mine.RPC_Damage(sender, clone, index); });
             }
             queue.Enqueue(() => pending.Remove(uid));
+        }
+    }
+
+    /// <summary>
+    /// Prefixes see a hit before the game applies it, so the rest of the vein is queued from the
+    /// first part struck.
+    /// </summary>
+    [HarmonyPatch]
+    internal static class MineHooks
+    {
+        [HarmonyPrefix, HarmonyPatch(typeof(MineRock), "RPC_Hit")]
+        private static void Rock(MineRock __instance, long sender, HitData hit)
+        {
+            if (Modules.Active("VeinMining") && Mining.Allowed(__instance, hit, __instance.m_minToolTier, sender))
+                Modules.Run("VeinMining", () => Mining.Enqueue(__instance, hit, sender));
+        }
+
+        [HarmonyPrefix, HarmonyPatch(typeof(MineRock5), "RPC_Damage")]
+        private static void Vein(MineRock5 __instance, long sender, HitData hit)
+        {
+            if (Modules.Active("VeinMining") && Mining.Allowed(__instance, hit, __instance.m_minToolTier, sender))
+                Modules.Run("VeinMining", () => Mining.Enqueue(__instance, hit, sender));
         }
     }
 }

@@ -40,7 +40,7 @@ internal static class Modules
     static readonly List<Module> faulted = [];
 
     /// <summary>
-    /// Each module gets its own Harmony id, so UnpatchSelf removes only that module's patches.
+    /// Each module gets its own Harmony id, so UnpatchAll with that id removes only that module's patches.
     /// Re-adding a name replaces the earlier entry.
     /// </summary>
     internal static void Add(string name, System.Action reset, params Type[] patches) => All[name] = new Module { Name = name, Reset = reset, Patches = patches, Harmony = new Harmony("welvotra.valheimunified." + name) };
@@ -209,7 +209,7 @@ internal static class Modules
             m.Cleanup = false;
             // Reset still runs after a successful unpatch. An exception from either is logged, not
             // rethrown.
-            try { m.Harmony.UnpatchSelf(); m.Reset?.Invoke(); } catch (Exception ex) { Plugin.Log.LogWarning("Module cleanup " + m.Name + ": " + ex.Message); }
+            try { m.Harmony.UnpatchAll(m.Harmony.Id); m.Reset?.Invoke(); } catch (Exception ex) { Plugin.Log.LogWarning("Module cleanup " + m.Name + ": " + ex.Message); }
             // Fault stays set, so the module remains inactive until Retry.
             m.Installed = false;
         }
@@ -247,7 +247,7 @@ internal static class Modules
         {
             // Every module is unpatched. Reset is skipped when quitting or headless. Errors are
             // ignored so one failure cannot stop the rest.
-            try { m.Harmony.UnpatchSelf(); if (!Ui.Quitting && !Ui.Headless) m.Reset?.Invoke(); } catch { }
+            try { m.Harmony.UnpatchAll(m.Harmony.Id); if (!Ui.Quitting && !Ui.Headless) m.Reset?.Invoke(); } catch { }
         }
     }
 }

@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using Localization = global::Localization;
 
 namespace ValheimUnified;
 

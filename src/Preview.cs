@@ -89,13 +89,13 @@ namespace ValheimUnified {
             int max = Settings.Get<int>("ChestPreview", "MaxLines");
             float scale = Settings.Get<float>("ChestPreview", "Scale");
             // IMGUI calls this several times per frame. The uGUI views build only on the Layout
-            // event so they are not built twice, but the IconText view must run on every event for
+            // event so they are not built twice, but the Classic view must run on every event for
             // GUILayout to lay out and paint.
-            if (view != ChestView.IconText && Event.current.type != EventType.Layout) return;
+            if (view != ChestView.Classic && Event.current.type != EventType.Layout) return;
             // Grouping by name merges every slot and quality of an item into one line with the
             // summed stack.
-            var groups = view == ChestView.IconText ? inv.GetAllItems().GroupBy(i => i.m_shared.m_name).ToArray() : null;
-            if (view == ChestView.IconText) {
+            var groups = view == ChestView.Classic ? inv.GetAllItems().GroupBy(i => i.m_shared.m_name).ToArray() : null;
+            if (view == ChestView.Classic) {
                 if (canvas) canvas.SetActive(false);
                 string[] lines = groups.Take(max).Select(g => Lang.Game(g.Key) + " × " + g.Sum(i => i.m_stack)).ToArray();
                 float boxHeight = 48 + lines.Length * 20;
@@ -236,4 +236,5 @@ namespace ValheimUnified {
             rect.anchoredPosition = local;
         }
     }
+    internal enum ChestView { Classic, ValheimText, ChestGrid, TextIcons }
 }

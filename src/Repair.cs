@@ -181,7 +181,7 @@ namespace ValheimUnified
         internal static int Have(Player p, ItemDrop item)
         {
             string name = item.m_itemData.m_shared.m_name;
-            return p.GetInventory().CountItems(name) + (Chests ? Containers.Count(p, name) : 0);
+            return p.GetInventory().CountItems(name) + (Chests ? Containers.Count(p, name, -1) : 0);
         }
 
         private static string Local(ItemDrop item) => Lang.Game(item.m_itemData.m_shared.m_name);
@@ -613,4 +613,5 @@ namespace ValheimUnified
             return false;
         }
     }
+    internal enum RepairMode { Hammer, ButtonAll, OnEnter, ButtonAndEnter, Off }
 }

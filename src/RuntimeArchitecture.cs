@@ -135,9 +135,9 @@ static class HostRulesEcho {
 static class PauseMenu {
  static PauseButton shownMode=(PauseButton)(-1);internal const string ButtonName="Unified Settings";static Menu logged;
  /// <summary>
- /// FallbackOnly shows the button only when the admin menu plugin is absent.
+ /// Auto shows the button only when the admin menu plugin is absent.
  /// </summary>
- internal static bool Wanted(PauseButton mode,bool adminMenu)=>mode==PauseButton.Always||(mode==PauseButton.FallbackOnly&&!adminMenu);
+ internal static bool Wanted(PauseButton mode,bool adminMenu)=>mode==PauseButton.Always||(mode==PauseButton.Auto&&!adminMenu);
  static bool AdminMenu()=>AdminMenuPlugin.Present;
  static Transform Entries(Menu menu){Transform panel=menu.m_menuDialog;Transform entries=panel?panel.Find("MenuEntries"):null;return entries?entries:menu.m_settingsButton?menu.m_settingsButton.transform.parent:null;}
  internal static void Reset(){Menu menu=Menu.instance;Transform entries=menu?Entries(menu):null;Transform old=entries?entries.Find(ButtonName):null;if(old)UnityEngine.Object.Destroy(old.gameObject);logged=null;}
@@ -185,4 +185,5 @@ sealed class PlanetMapContract {
 /// wrap columns. A cap touching a pole takes every column.
 /// </summary>
 struct MapRegion {internal int StartX,EndX,StartY,EndY;internal static MapRegion Around(double x,double y,double z,double distance,double radius,int size){double length=Math.Sqrt(x*x+y*y+z*z);if(size<1||length<1||double.IsNaN(length)||double.IsInfinity(length)||distance<0||double.IsNaN(distance)||double.IsInfinity(distance)||radius<=1||double.IsNaN(radius)||double.IsInfinity(radius))throw new ArgumentException("Invalid spherical exploration region");double latitude=Math.Asin(Math.Max(-1,Math.Min(1,y/length)));double longitude=Math.Atan2(z,x);double angle=Math.Min(Math.PI,distance/radius);double northern=Math.Max(-Math.PI/2,latitude-angle),southern=Math.Min(Math.PI/2,latitude+angle);int startY=Math.Max(0,(int)Math.Floor((northern/Math.PI+0.5)*size)-1),endY=Math.Min(size-1,(int)Math.Ceiling((southern/Math.PI+0.5)*size)+1);bool polar=latitude-angle<=-Math.PI/2||latitude+angle>=Math.PI/2;double longitudeAngle=polar?Math.PI:Math.Asin(Math.Min(1,Math.Sin(angle)/Math.Cos(latitude)));int startX=(int)Math.Floor((longitude-longitudeAngle+Math.PI)/(2*Math.PI)*size)-1,endX=Math.Min(startX+size-1,(int)Math.Ceiling((longitude+longitudeAngle+Math.PI)/(2*Math.PI)*size)+1);return new MapRegion{StartX=polar?0:startX,EndX=polar?size-1:endX,StartY=startY,EndY=endY};}}
+    internal enum PauseButton { Always, Auto, Never }
 }

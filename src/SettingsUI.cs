@@ -387,7 +387,7 @@ namespace ValheimUnified
                 if (GUILayout.Button("A+", GUILayout.Width(44f)))
                     Queue(delegate { SetLocal("MenuScale", Math.Min(200, Settings.Get<int>("General", "MenuScale") + 10)); });
                 if (GUILayout.Button(TopLayout ? Lang.L("Список: сверху") : Lang.L("Список: слева"), GUILayout.Width(150f)))
-                    Queue(delegate { SetLocal("MenuLayout", TopLayout ? (object)MenuLayout.Side : (object)MenuLayout.Top); });
+                    Queue(delegate { SetLocal("MenuLayout", TopLayout ? (object)MenuLayout.Left : (object)MenuLayout.Top); });
                 if (GUILayout.Button(Collapsed ? Lang.L("▸ Развернуть") : Lang.L("◂ Свернуть"), GUILayout.Width(130f)))
                     Queue(delegate { SetLocal("MenuCollapsed", !Collapsed); });
             }
@@ -1922,6 +1922,25 @@ namespace ValheimUnified
         }
 
         /// <summary>
+        /// Sources that drop the same items are one kind, listed by name. A kind whose drops are
+        /// all plain stone folds under the stone row.
+        /// </summary>
+        static List<OreKind> GroupOres(List<OreSource> sources)
+        {
+            List<OreKind> kinds = new List<OreKind>();
+            foreach (IGrouping<string, OreSource> same in sources.GroupBy(delegate (OreSource s) { return string.Join("|", s.DropIds.Select(delegate (string d) { return d.ToLowerInvariant(); }).Distinct().OrderBy(delegate (string d) { return d; }, StringComparer.Ordinal)); }))
+            {
+                OreSource first = same.First();
+                OreKind kind = new OreKind { Name = first.Name, Drops = string.Join(", ", same.SelectMany(delegate (OreSource s) { return s.DropNames; }).Distinct()), Prefab = first.Prefab, Icon = first.Icon, Stone = first.DropIds.All(plainStone.Contains) };
+                kind.Ids.AddRange(same.Select(delegate (OreSource s) { return s.Id; }));
+                kinds.Add(kind);
+            }
+            return kinds.OrderBy(delegate (OreKind k) { return k.Name; }, StringComparer.CurrentCultureIgnoreCase).ToList();
+        }
+
+        static bool KindOn(OreKind k) => multi != null && k.Ids.All(delegate (string id) { return multi.Contains(id, StringComparer.OrdinalIgnoreCase); });
+
+        /// <summary>
         /// In multi mode an ore kind toggles all its variant ids together. A single choice takes
         /// the first variant.
         /// </summary>
@@ -1996,5 +2015,5 @@ namespace ValheimUnified
             }
         }
     }
-
+    internal enum MenuLayout { Left, Top }
 }

@@ -147,4 +147,6 @@ namespace ValheimUnified
     static void Comfort(Player __instance, ref int __result)
     { __result = Mathf.RoundToInt(Stat(__instance, "Comfort", __result)); }
   }
+  internal enum BonusMode { Flat, Percent }
+  internal enum SkillAggregation { Additive, Highest, Average }
 }

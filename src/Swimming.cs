@@ -119,4 +119,5 @@ namespace ValheimUnified
             });
         }
     }
+    internal enum SwimEquipmentMode { All, WeaponsOnly, ToolsOnly, Custom }
 }

@@ -14,7 +14,7 @@ namespace ValheimUnified {
       if (source && source.font) return source.font;
       if (Hud.instance && Hud.instance.m_hoverName && Hud.instance.m_hoverName.font)
         return Hud.instance.m_hoverName.font;
-      if (!fallback) fallback = Resources.FindObjectsOfTypeAll<TMPro.TMP_FontAsset>()
+      if (!fallback) fallback = UnityEngine.Resources.FindObjectsOfTypeAll<TMPro.TMP_FontAsset>()
         .FirstOrDefault(f => f);
       return fallback;
     }
@@ -248,7 +248,7 @@ namespace ValheimUnified {
       if (mode == RepairMode.OnEnter || mode == RepairMode.Off) {
         if (!Repair.Paid) return false;
         var take = Repair.Broken(gui, player);
-        if (take.Count > 0) Repair.Fix(gui, take.Take(1).ToList(), false);
+        if (take.Count > 0) Repair.Fix(gui, take.Take(1).ToList(), false, () => Repair.One(InventoryGui.instance, take[0]));
         else player.Message(MessageHud.MessageType.Center, Lang.L("Чинить нечего"));
         return true;
       }

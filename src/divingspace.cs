@@ -170,4 +170,5 @@ namespace ValheimUnified
             return Math.Max(0f, level - ground - clearance - baseline);
         }
     }
+    internal enum WaterSpace { Flat, Radial, OutsideSurface, Unavailable }
 }
