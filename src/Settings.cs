@@ -170,6 +170,8 @@ internal static class Settings
             "Язык мода: Auto — как у игры (русский, если игра на русском, иначе английский), "
             + "English или Russian. Для каждого игрока своё.");
         Lang.Refresh();
+        // The language entry was bound before the language was known, so it is described again.
+        Redescribe();
         // При смене языка обновить описания.
         Lang.Changed += Redescribe;
         Bool("General", "Enabled", true, "Общий выключатель функций.");

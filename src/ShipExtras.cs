@@ -45,8 +45,10 @@ namespace ValheimUnified
       if (!s || !Settings.Get<bool>("Sailing", "Anchor") || !Util.InputAllowed()) return;
       KeyCode k = Settings.Key("Sailing", "AnchorKey");
       if (k == KeyCode.None || !Input.GetKeyDown(k)) return;
+      // Read before the call: on the owner the toggle runs at once.
+      bool was = Anchored(s);
       s.m_nview.InvokeRPC("VU_Anchor");
-      p.Message(MessageHud.MessageType.TopLeft, Anchored(s) ? Lang.L("Якорь поднят") : Lang.L("Якорь брошен"));
+      p.Message(MessageHud.MessageType.TopLeft, was ? Lang.L("Якорь поднят") : Lang.L("Якорь брошен"));
     }
     internal static void Hold(Ship s) { if (Anchored(s) && s.m_speed != Ship.Speed.Stop) s.m_speed = Ship.Speed.Stop; }
     /// <summary>

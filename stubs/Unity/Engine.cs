@@ -43,8 +43,8 @@ namespace UnityEngine
 
         public static void Frames(int count) { for (int i = 0; i < count && ExitCode == null; i++) Frame(); }
 
-        /// <summary>Runs frames until the given game seconds have passed.</summary>
-        public static void Seconds(float seconds) { float end = Time.time + seconds; while (Time.time < end && ExitCode == null) Frame(); }
+        /// <summary>Runs the frames that make up the given seconds (a whole number of frames).</summary>
+        public static void Seconds(float seconds) => Frames((int)Math.Round(seconds / FrameSeconds));
 
         /// <summary>Runs frames until Application.Quit or the frame limit; returns the exit code (-1 at the limit).</summary>
         public static int Run(int maxFrames = int.MaxValue)

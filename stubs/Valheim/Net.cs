@@ -489,14 +489,16 @@ public class ZNet : MonoBehaviour
     }
 
     public static long GetUID() => ZDOMan.instance != null ? ZDOMan.instance.GetSessionID() : 0L;
-    public bool IsServer() => true;
+    /// <summary>True: this process hosts (default). A run may set false to act as a client.</summary>
+    public bool m_isServer = true;
+    public bool IsServer() => m_isServer;
     public long GetWorldUID() => m_world.m_uid;
     public double GetTimeSeconds() => m_netTime;
 
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
-    /// <summary>The host has no server peer.</summary>
-    public ZNetPeer GetServerPeer() => null;
+    /// <summary>The host has no server peer; a client's server is its first peer.</summary>
+    public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.FirstOrDefault();
 
     /// <summary>Where this peer is: the local player's position.</summary>
     public Vector3 GetReferencePosition() => Player.m_localPlayer ? Player.m_localPlayer.transform.position : Vector3.zero;

@@ -64,6 +64,12 @@ public class TeleportWorld : MonoBehaviour, Interactable
     {
         ZDO target = Target();
         if (target == null || !player) return;
+        // Items the portal does not take keep the player back (the plug-in rules this check).
+        if (!player.GetInventory().IsTeleportable(m_allowAllItems))
+        {
+            player.Message(MessageHud.MessageType.Center, "$msg_noteleport");
+            return;
+        }
         Quaternion rotation = target.GetRotation();
         player.TeleportTo(target.GetPosition() + rotation * Vector3.forward * m_exitDistance, rotation, true);
     }

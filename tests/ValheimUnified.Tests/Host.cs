@@ -22,6 +22,11 @@ static class Host
         Directory.CreateDirectory(Root);
         Paths.SetRoot(Root);
         Directory.CreateDirectory(Paths.ConfigPath);
+        // The game starts the plug-in once per process; tests start it again, so what the last run
+        // left in static state (other plug-ins, host values, the settings cache) is emptied first.
+        BepInEx.Bootstrap.Chainloader.PluginInfos.Clear();
+        Settings.ClearRemote(); Settings.WorldValues.Clear();
+        ((System.Collections.IDictionary)typeof(Settings).GetField("ids", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
         before?.Invoke();
         Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
         Engine.Frame();
