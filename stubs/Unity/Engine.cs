@@ -53,10 +53,10 @@ namespace UnityEngine
             return ExitCode ?? -1;
         }
 
-        /// <summary>Presses a key for the next frame: down, held, then up.</summary>
+        /// <summary>Presses a key for the next frame: down and held, released after it.</summary>
         public static void Press(KeyCode key) => Input.pressed.Add(key);
         public static void Hold(KeyCode key) { Input.held.Add(key); Input.down.Add(key); }
-        public static void Release(KeyCode key) { Input.held.Remove(key); Input.up.Add(key); }
+        public static void Release(KeyCode key) => Input.held.Remove(key);
         public static Vector3 MousePosition { get => Input.mousePosition; set => Input.mousePosition = value; }
 
         /// <summary>Empties the scene and the input, and forgets a quit: each test starts afresh.</summary>
@@ -112,7 +112,6 @@ namespace UnityEngine
     {
         public static bool isBatchMode => false;
         public static bool runInBackground { get; set; }
-        public static bool isPlaying => true;
         public static event Action quitting;
         public static void Quit() => Quit(0);
         public static void Quit(int exitCode)
@@ -126,28 +125,23 @@ namespace UnityEngine
 
     public static class Input
     {
-        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>(), pressed = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), pressed = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> releaseNext = new HashSet<KeyCode>();
         public static Vector3 mousePosition { get; set; }
-        public static Vector2 mouseScrollDelta { get; set; }
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool anyKey => held.Count > 0;
         public static bool anyKeyDown => down.Count > 0;
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
 
         internal static void BeginFrame()
         {
-            foreach (var k in releaseNext) { held.Remove(k); up.Add(k); }
+            foreach (var k in releaseNext) held.Remove(k);
             releaseNext.Clear();
             foreach (var k in pressed) { held.Add(k); down.Add(k); releaseNext.Add(k); }
             pressed.Clear();
         }
-        internal static void EndFrame() { down.Clear(); up.Clear(); mouseScrollDelta = Vector2.zero; }
-        internal static void Clear() { held.Clear(); down.Clear(); up.Clear(); pressed.Clear(); releaseNext.Clear(); }
+        internal static void EndFrame() => down.Clear();
+        internal static void Clear() { held.Clear(); down.Clear(); pressed.Clear(); releaseNext.Clear(); }
     }
 
     public enum KeyCode
@@ -190,7 +184,6 @@ namespace UnityEngine
     {
         public static void Log(object message) => System.Console.WriteLine(message);
         public static void LogWarning(object message) => System.Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => System.Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception e)
         {
             Engine.Exceptions.Add(e);

@@ -269,7 +269,6 @@ namespace UnityEngine
         public Color GetColor(string name) => colors.TryGetValue(name, out var c) ? c : Color.white;
         public void SetColor(string name, Color value) => colors[name] = value;
         public Texture GetTexture(string name) => textures.TryGetValue(name, out var t) ? t : null;
-        public void SetTexture(string name, Texture value) => textures[name] = value;
         public bool HasProperty(string name) => colors.ContainsKey(name) || textures.ContainsKey(name);
         public string[] GetTexturePropertyNames() => textures.Keys.ToArray();
     }
@@ -404,7 +403,6 @@ namespace UnityEngine
     {
         [SerializeField] Renderer[][] levels = new Renderer[0][];
         public LOD[] GetLODs() => levels.Select(r => new LOD(r)).ToArray();
-        public void SetLODs(LOD[] lods) => levels = lods.Select(l => l.renderers ?? new Renderer[0]).ToArray();
     }
 
     public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }

@@ -94,11 +94,9 @@ namespace UnityEngine.Events
         readonly List<UnityAction> listeners = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
         public void RemoveAllListeners() => listeners.Clear();
 
         /// <summary>How game code sets up what the editor would have saved with the prefab.</summary>
-        public void AddPersistentListener(Object target, string methodName) => persistentCalls.Add(new PersistentCall { target = target, methodName = methodName });
         public int GetPersistentEventCount() => persistentCalls.Count;
         public void SetPersistentListenerState(int index, UnityEventCallState state) => persistentCalls[index].callState = state;
 

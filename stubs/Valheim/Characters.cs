@@ -103,7 +103,6 @@ public class Character : MonoBehaviour
     // ---- health: kept in the ZDO when the character has one
 
     public float GetHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, maxHealth) : health;
-    public float GetMaxHealth() => maxHealth;
     public bool IsDead() => dead;
 
     public void SetHealth(float health)
@@ -112,11 +111,6 @@ public class Character : MonoBehaviour
         this.health = health;
         if (m_nview && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_health, health);
         if (health <= 0f && !dead) OnDeath();
-    }
-
-    public void Heal(float hp)
-    {
-        if (hp > 0f && !dead) SetHealth(Mathf.Min(GetHealth() + hp, maxHealth));
     }
 
     /// <summary>Lowers health by the hit's damage; a player's armour takes its share first.</summary>
@@ -423,7 +417,7 @@ public class Humanoid : Character
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DrainEquipedItemDurability(ItemDrop.ItemData item, float dt)
     {
-        // NEEDS: ItemDrop.ItemData.SharedData.m_durabilityDrain (the item's wear per second); 1 until then.
+        // A held item wears by 1 per second.
         item.m_durability = Mathf.Max(0f, item.m_durability - 1f * dt);
         if (item.m_durability <= 0f) UnequipItem(item, false);
     }

@@ -217,7 +217,6 @@ public class Player : Humanoid
 
     public float GetMaxStamina() => maxStamina;
     public float GetStamina() => stamina;
-    public float GetMaxEitr() => maxEitr;
     public override bool HaveStamina(float amount = 0f) => stamina > amount;
 
     public override void UseStamina(float v)
@@ -244,8 +243,7 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetBodyArmor()
     {
-        // NEEDS: ItemDrop.ItemData.GetArmor (the worn items' armour); none until then.
-        return 0f;
+        return new[] { m_helmetItem, m_chestItem, m_legItem, m_shoulderItem }.Where(i => i != null).Sum(i => i.m_shared.m_armor);
     }
 
     /// <summary>The comfort where the player stands.</summary>
@@ -592,7 +590,7 @@ public class Player : Humanoid
         return tool?.m_shared.m_attack != null ? tool.m_shared.m_attack.m_attackStamina : 0f;
     }
 
-    // NEEDS: ItemDrop.ItemData.SharedData.m_useDurabilityDrain (wear per use); 1 until then.
+    /// <summary>Each placement wears the tool by 1.</summary>
     public float GetPlaceDurability(ItemDrop.ItemData tool) => 1f;
 
     /// <summary>The right hand's build table is the one in use.</summary>

@@ -127,7 +127,6 @@ public class SEMan
 
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.FirstOrDefault(se => se && se.NameHash() == nameHash);
-    public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
 
     /// <summary>Adds ObjectDB's effect of that name (null when there is none).</summary>
     public StatusEffect AddStatusEffect(int nameHash, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, int ignoredLevel = -1)

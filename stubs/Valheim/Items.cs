@@ -158,6 +158,7 @@ public class ItemDrop : MonoBehaviour
             public int m_maxStackSize = 1;
             public int m_maxQuality = 1;
             public float m_weight = 1f;
+            public float m_armor;
             public bool m_teleportable = true;
             public bool m_useDurability;
             public float m_maxDurability = 100f;

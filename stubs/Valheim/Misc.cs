@@ -48,7 +48,6 @@ public static class Utils
 
     public static void SetSaveDataPath(string path) => saveDataPath = path ?? "";
     /// <summary>Driver: the directory set by SetSaveDataPath.</summary>
-    public static string GetSaveDataPath() => saveDataPath;
 }
 
 public static class StringExtensionMethods

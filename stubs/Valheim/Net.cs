@@ -72,7 +72,6 @@ public class ZPackage
     public byte[] GetArray() { writer.Flush(); return stream.ToArray(); }
     public int Size() { writer.Flush(); return (int)stream.Length; }
     public void SetPos(int pos) { writer.Flush(); stream.Position = pos; }
-    public int GetPos() => (int)stream.Position;
     public void Clear() { writer.Flush(); stream.SetLength(0); }
 
     /// <summary>Writes an RPC argument by its type, as a routed call packages its arguments.</summary>
@@ -178,7 +177,6 @@ public class ZDO
 
     public long GetOwner() => owner;
     public void SetOwner(long uid) => owner = uid;
-    public bool HasOwner() => owner != 0L;
     public bool IsOwner() => owner != 0L && owner == man.GetSessionID();
 
     public void Set(string name, int value) => Set(name.GetStableHashCode(), value);

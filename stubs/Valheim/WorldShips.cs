@@ -145,7 +145,7 @@ public class Vagon : MonoBehaviour
     public ZNetView m_nview;
     Vector3 m_attachOffset;
     Quaternion m_attachTurn = Quaternion.identity;
-    // NEEDS: Rigidbody.mass; until then the mass is kept here.
+    // The cart's mass; the stand-in's body has none.
     float m_mass;
 
     public void Awake()
