@@ -105,19 +105,8 @@ public class GearJobsTests
     [Fact]
     public void C2_SkillRulesRaiseCarryWeightWithHighestAndAverageLevels()
     {
-        Host.Start(before: () =>
-        {
-            Directory.CreateDirectory(Host.Rules);
-            File.WriteAllText(Path.Combine(Host.Rules, "skills.json"),
-                "[{\"Skills\":[\"Run\",\"Jump\"],\"Aggregation\":\"Highest\",\"Stat\":\"CarryWeight\",\"PerLevel\":1}," +
-                "{\"Skills\":[\"Run\",\"Jump\"],\"Aggregation\":\"Average\",\"Stat\":\"CarryWeight\",\"Mode\":\"Percent\",\"PerLevel\":0.5}]");
-        });
-        TestWorld.Start();
-        Settings.Entries["SkillBonuses.Enabled"].BoxedValue = true;
-        var p = TestWorld.Player();
-        Train(p, Skills.SkillType.Run, 40);
-        Train(p, Skills.SkillType.Jump, 80);
-        Engine.Frames(10);
+        var p = SkilledPlayer("[{\"Skills\":[\"Run\",\"Jump\"],\"Aggregation\":\"Highest\",\"Stat\":\"CarryWeight\",\"PerLevel\":1}," +
+            "{\"Skills\":[\"Run\",\"Jump\"],\"Aggregation\":\"Average\",\"Stat\":\"CarryWeight\",\"Mode\":\"Percent\",\"PerLevel\":0.5}]");
         // 300 kg × (1 + 60 × 0.5%) + 80 = 470
         Assert.Equal(470f, p.GetMaxCarryWeight(), 2);
     }
@@ -286,15 +275,13 @@ public class GearJobsTests
         Assert.Equal(330f, p.GetMaxCarryWeight(), 2);
     }
 
-    [Fact]
-    public void C2_AdditiveLevelsStopAtMaxBonusAndAnInvalidRuleKeepsTheLastGoodFile()
+    /// <summary>A player with Run 40 and Jump 80 under the given skills.json, SkillBonuses on.</summary>
+    static Player SkilledPlayer(string rules)
     {
-        string file = null;
         Host.Start(before: () =>
         {
             Directory.CreateDirectory(Host.Rules);
-            File.WriteAllText(file = Path.Combine(Host.Rules, "skills.json"),
-                "[{\"Skills\":[\"Run\",\"Jump\"],\"Stat\":\"CarryWeight\",\"PerLevel\":1,\"MaxBonus\":100}]");
+            File.WriteAllText(Path.Combine(Host.Rules, "skills.json"), rules);
         });
         TestWorld.Start();
         Settings.Entries["SkillBonuses.Enabled"].BoxedValue = true;
@@ -302,8 +289,15 @@ public class GearJobsTests
         Train(p, Skills.SkillType.Run, 40);
         Train(p, Skills.SkillType.Jump, 80);
         Engine.Frames(10);
+        return p;
+    }
+
+    [Fact]
+    public void C2_AdditiveLevelsStopAtMaxBonusAndAnInvalidRuleKeepsTheLastGoodFile()
+    {
+        var p = SkilledPlayer("[{\"Skills\":[\"Run\",\"Jump\"],\"Stat\":\"CarryWeight\",\"PerLevel\":1,\"MaxBonus\":100}]");
         Assert.Equal(400f, p.GetMaxCarryWeight(), 2);
-        File.WriteAllText(file, "[{\"Skill\":\"Run\",\"Stat\":\"Luck\",\"PerLevel\":5}]");
+        File.WriteAllText(Path.Combine(Host.Rules, "skills.json"), "[{\"Skill\":\"Run\",\"Stat\":\"Luck\",\"PerLevel\":5}]");
         Engine.Press(KeyCode.F8);
         Engine.Seconds(1);
         Assert.True(Host.Logged("skills.json invalid; previous valid rules retained"));
