@@ -158,7 +158,7 @@ namespace ValheimUnified
                 Util.Tool(p) != "Cultivator") { Hide(); return; }
             Vector3 origin = p.m_placementGhost.transform.position;
             Quaternion rotation = Frame(origin, p.m_placementGhost.transform.rotation);
-            if (Settings.Get<bool>("PlantGrid", "SnapToPlants") && Time.time >= nextPreview)
+            if (Settings.Get<bool>("PlantGrid", "SnapToPlants"))
             {
                 // Looks for the nearest placed piece of the same prefab within 1.5 spacings,
                 // ignoring the ghost and its children.

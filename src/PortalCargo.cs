@@ -85,7 +85,7 @@ static class PortalCargo
   if(pending!=null)
   { Player p=pending.Player; if(!Waiting(p&&p==Player.m_localPlayer,p&&p.IsDead(),Time.unscaledTime-pending.Started)) { Util.Message(Lang.L("Перенос спутников отменён: переход не завершился.")); pending=null; }
     else if(!p.IsTeleporting()&&Vector3.Distance(p.transform.position,pending.Destination)<8f)
-   { if(!pending.Sent) { var reserved=new List<Vector3>(); foreach(CargoMember m in pending.Members) if(!Placement(p,m,reserved,out Vector3 l)) { m.Id=0; Plugin.Log.LogWarning("Portal cargo: no safe landing for "+m.UID); } else { m.X=l.x; m.Y=l.y; m.Z=l.z; reserved.Add(l); } pending.Members.RemoveAll(m=>m.Id==0); pending.Sent=true; Send(Network.Server,"Arrive",pending); pending.LastSend=Time.unscaledTime; } else if(Time.unscaledTime-pending.LastSend>=1) { Send(Network.Server,"Arrive",pending); pending.LastSend=Time.unscaledTime; } }
+   { if(!pending.Sent) { var reserved=new List<Vector3>(); foreach(CargoMember m in pending.Members) if(!Placement(p,m,reserved,out Vector3 l)) { m.Id=0; Plugin.Log.LogWarning("Portal cargo: no safe landing for "+m.UID); } else { m.X=l.x; m.Y=l.y; m.Z=l.z; reserved.Add(l); } pending.Members.RemoveAll(m=>m.Id==0); pending.Sent=true; pending.LastSend=Time.unscaledTime; Send(Network.Server,"Arrive",pending); } else if(Time.unscaledTime-pending.LastSend>=1) { pending.LastSend=Time.unscaledTime; Send(Network.Server,"Arrive",pending); } }
   }
   foreach(string k in completed.Where(k=>Time.unscaledTime-k.Value.Started>60).Select(k=>k.Key).ToArray()) completed.Remove(k);
   // An authorized trip that is not finished 25 s after Capture completes with only the confirmed

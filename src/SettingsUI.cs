@@ -298,10 +298,10 @@ namespace ValheimUnified
         {
             Styles(); GUIStyle button = selected ? MenuSkin.Selected : GUI.skin.button;
             if (compact)
-            { Rect r = GUILayoutUtility.GetRect(width, 30f, GUILayout.Width(width), GUILayout.Height(30f)); bool c = GUI.Button(r, "", button); Icon(new Rect(r.x + (r.width - 24f) / 2f, r.y + 3f, 24f, 24f), g.Icon, Lang.L(g.Name)); Hover(r, g.Name); return c; }
+            { Rect r = GUILayoutUtility.GetRect(width, 30f, GUILayout.Width(width), GUILayout.Height(30f)); bool c = GUI.Button(r, "", button); Icon(new Rect(r.x + (r.width - 24f) / 2f, r.y + 3f, 24f, 24f), g.Icon, Lang.L(g.Name)); Hover(r, Lang.L(g.Name)); return c; }
             Rect rect = GUILayoutUtility.GetRect(width, 32f, GUILayout.Width(width), GUILayout.Height(32f)); bool clicked = GUI.Button(rect, "", button);
             Icon(new Rect(rect.x + 6f, rect.y + 4f, 24f, 24f), g.Icon, Lang.L(g.Name));
-            GUI.Label(new Rect(rect.x + 36f, rect.y, rect.width - 40f, rect.height), arrow + Lang.L(g.Name), arrow.Length > 0 ? MenuSkin.Heading : navLabel); Hover(rect, g.Name); return clicked;
+            GUI.Label(new Rect(rect.x + 36f, rect.y, rect.width - 40f, rect.height), arrow + Lang.L(g.Name), arrow.Length > 0 ? MenuSkin.Heading : navLabel); Hover(rect, Lang.L(g.Name)); return clicked;
         }
 
         static void DrawSideNav(float width)

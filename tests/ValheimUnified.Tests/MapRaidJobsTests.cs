@@ -298,6 +298,11 @@ public class MapRaidJobsTests
         Assert.True(Vector3.Distance(me.transform.position, new Vector3(500, 0, 1.5f)) < 1f);
         Assert.True(Vector3.Distance(wolf.transform.position, me.transform.position) < 14f);
         Assert.Contains(Lang.L("Перенесено спутников: ") + "1", me.m_messages);
+        // Hosting with a local player: the host's Done arrives during the Arrive send; the trip back takes the wolf too.
+        WalkInto(me, new Vector3(500, 0, 0));
+        Assert.True(Vector3.Distance(me.transform.position, new Vector3(10, 0, 1.5f)) < 1f);
+        Assert.True(Vector3.Distance(wolf.transform.position, me.transform.position) < 14f);
+        Assert.Null(Modules.All["TeleportAnything"].Fault);
     }
 
     [Fact]

@@ -104,6 +104,9 @@ public class PluginJobsTests
             Assert.Contains("Reload settings", ImguiHost.Drawn);
             Assert.Contains("Reload the cfg and JSON and restart modules that were fixed.", ImguiHost.Drawn);
             Assert.Contains("## Reload the cfg and JSON and restart modules that were fixed.", File.ReadAllText(Host.Config));
+            ImguiHost.Click(Lang.L("Сундуки и инвентарь"));
+            Engine.Frame();
+            Assert.DoesNotContain("Сундуки и инвентарь", ImguiHost.Drawn);
         }
         finally { PlatformPrefs.SetString("language", "English"); }
     }

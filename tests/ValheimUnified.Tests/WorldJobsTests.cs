@@ -285,6 +285,18 @@ public class WorldJobsTests
         Engine.Press(KeyCode.F6);
         Engine.Frame();
         Assert.Contains(player.m_messages, m => m.Contains("Planting grid on"));
+
+        // The ghost 0.7 m off the lattice of the carrot at (0, 12); a click on an ordinary frame plants on that lattice.
+        var anchor = Plants().Single(p => p.transform.position.z > 11).gameObject;
+        anchor.layer = LayerMask.NameToLayer("piece_nonsolid");
+        anchor.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.2f);
+        player.transform.position = new Vector3(0.7f, 0, 12.5f);
+        Engine.Frames(2);
+        Engine.Press(KeyCode.Mouse0);
+        Engine.Frames(8);
+        var snapped = Plants().Select(p => p.transform.position).Where(s => s.z > 11).ToList();
+        Assert.True(snapped.Count > 1);
+        Assert.All(snapped, s => Assert.True(Math.Abs(s.x / 2 - Mathf.Round(s.x / 2)) < 0.01f && Math.Abs(s.z / 2 - Mathf.Round(s.z / 2)) < 0.01f, s.ToString()));
     }
 
     [Fact]
