@@ -173,7 +173,7 @@ public class SessionJobsTests : IDisposable
         Assert.True((bool)drops["Customized"]);
         Assert.Equal("RawMeat", (string)drops["Rows"].Single()["Item"]);
         Ok(AdminBridge.SetCreatureDropsScoped("Boar", "[{\"Item\":\"LeatherScraps\"}]", "game"));
-        Assert.True(File.ReadAllText(Path.Combine(Host.Rules, "drops.json")).Contains("LeatherScraps"));
+        Assert.Contains("LeatherScraps", File.ReadAllText(Path.Combine(Host.Rules, "drops.json")));
         Assert.True((bool)Ok(AdminBridge.GetCreatureDropsScoped("Boar", "game"))["OverriddenByWorld"]);
         Ok(AdminBridge.SetDropEnabled(true));
         Assert.True(Settings.Get<bool>("Drops", "Enabled"));
