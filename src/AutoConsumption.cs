@@ -165,13 +165,15 @@ namespace ValheimUnified {
       Func<IEnumerable<string>, string[]> accept = list => list
         .Where(x => !string.IsNullOrEmpty(x) && !Settings.InList(x, protectedList)).Distinct().ToArray();
       Smelter smelter = view.GetComponent<Smelter>();
-      // Fuel is asked for before ore, so a smelter short of both gets fuel on this check and ore
-      // on a later one.
+      // Fuel is asked for before ore when a chest in range can spare it, so a smelter short of
+      // both gets fuel on this check and ore on a later one.
       if (smelter && On("Fuel")) {
         if (smelter.m_maxFuel > 0 && smelter.m_fuelItem) {
           int fits = Capacity(z, "Fuel");
           string[] items = accept(new[] { smelter.m_fuelItem.gameObject.name });
-          if (fits > 0 && items.Length > 0) return new Demand { Role = "Fuel", Items = items, Capacity = fits };
+          int spare = Settings.Get<bool>("NearbyResources", "LeaveLastItem") ? 1 : 0;
+          if (fits > 0 && items.Length > 0 && Nearby(view).Any(c => items.Any(i => Available(c, i) > spare)))
+            return new Demand { Role = "Fuel", Items = items, Capacity = fits };
         }
         if (smelter.m_maxOre > 0) {
           int fits = Capacity(z, "Ore");
