@@ -81,10 +81,11 @@ namespace ValheimUnified
             string source = Utils.GetPrefabName(d.gameObject);
             Character character = d.GetComponent<Character>();
             List<KeyValuePair<GameObject,int>> result = input.Select(x => new KeyValuePair<GameObject,int>(x.Key, Scale(x.Value, Settings.Get<float>("Drops","CreatureMultiplier")))).Where(x => x.Value > 0).ToList();
-            // Only a ReplaceAll rule naming exactly this prefab, with Kind spelled "Creature",
-            // clears the scaled base drops.
-            if (Rules.Drops.Any(r => r.Kind == "Creature" && r.Source == source && r.ReplaceAll)) result.Clear();
-            foreach (DropRule r in Valid("Creature", source, character ? character.GetLevel() : 1, d.transform.position))
+            // Only a valid ReplaceAll rule for this level and biome, naming exactly this prefab
+            // with Kind spelled "Creature", clears the scaled base drops.
+            List<DropRule> rules = Valid("Creature", source, character ? character.GetLevel() : 1, d.transform.position).ToList();
+            if (rules.Any(r => r.Kind == "Creature" && r.Source == source && r.ReplaceAll)) result.Clear();
+            foreach (DropRule r in rules)
             {
                 // A ReplaceAll rule with no item only clears and adds nothing.
                 if (r.ReplaceAll && string.IsNullOrEmpty(r.Item)) continue;
