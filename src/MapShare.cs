@@ -291,8 +291,8 @@ internal static class MapShare
         {
             var item=outgoing.Peek();int size=item.Value.Size();
             // The queue is strictly in order. A packet larger than the current budget holds back
-            // everything behind it.
-            if(item.Key!=ZNet.GetUID()&&size>budget)break;
+            // everything behind it until the budget is full.
+            if(item.Key!=ZNet.GetUID()&&size>budget&&budget<rate*2)break;
             outgoing.Dequeue();if(item.Key!=ZNet.GetUID())budget-=size;
             Network.Send(item.Key,"VU_Map",item.Value);
         }
