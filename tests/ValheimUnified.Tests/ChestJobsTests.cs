@@ -255,9 +255,12 @@ public class ChestJobsTests
         var hearth = Fire(new Vector3(0, 0, -4), TestWorld.Item("FineWood"));   // a protected fuel
         var chest = TestWorld.Chest(Vector3.zero, (Prefab("Coal"), 30), (Prefab("CopperOre"), 5), (wood, 4), (Prefab("FineWood"), 5));
         chest.m_nview.GetZDO().Set("VU.ResourceAccess", (int)ChestUse.Consumers);
+        var oreOnly = Smelter(new Vector3(40, 0, 0));   // short of fuel, but only ore in range
+        TestWorld.Chest(new Vector3(40, 0, 3), (Prefab("CopperOre"), 3)).m_nview.GetZDO().Set("VU.ResourceAccess", (int)ChestUse.Consumers);
         Engine.Seconds(10);
         Assert.Equal(20f, Fuel(smelter), 2);
         Assert.Equal(4, smelter.GetQueueSize());
+        Assert.Equal(2, oreOnly.GetQueueSize());
         Assert.Equal(3f, Fuel(fire), 2);
         Assert.Equal(0f, Fuel(hearth));
         var left = chest.GetInventory();

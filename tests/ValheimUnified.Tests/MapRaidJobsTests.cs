@@ -56,6 +56,8 @@ public class MapRaidJobsTests
         var me = Begin(new Vector3(1000, 0, 1000), SharedMap);
         var bob = Peer(new Vector3(-2000, 0, -2000));
         Minimap.instance.AddPin(new Vector3(1010, 0, 1010), Minimap.PinType.Icon1, "camp", true, false);
+        for (int i = 0; i < 500; i++)   // a pins packet larger than the host's two-second byte budget
+            Minimap.instance.AddPin(new Vector3(i, 0, 0), Minimap.PinType.Icon1, new string('x', 128), true, false);
         var bobCell = Cell(new Vector3(-2000, 0, -2000));
         var delta = MapPacket("Delta", bob.m_uid); delta.Write(1); delta.Write(bobCell);
         ZRoutedRpc.instance.Deliver(Bob, "VU_Map", delta);
@@ -409,9 +411,10 @@ public class MapRaidJobsTests
     [Fact]
     public void D10_CreatureDropsAreMultipliedAndReplacedWithinMaxStacks()
     {
-        var dropped = KillBoar("[{\"Source\":\"Boar\",\"Item\":\"LeatherScraps\",\"Replace\":true,\"Min\":150,\"Max\":150}]",
+        var dropped = KillBoar("[{\"Source\":\"Boar\",\"ReplaceAll\":true,\"MinLevel\":2},{\"Source\":\"Boar\",\"Item\":\"LeatherScraps\",\"Replace\":true,\"Min\":150,\"Max\":150}]",
             ("Drops.CreatureMultiplier", 3f), ("Drops.MaxStacks", 3));
-        // 3 meat take one stack; the 150 scraps get the two stacks left (2 x 50).
+        // The ReplaceAll rule is for higher levels. 3 meat take one stack; the 150 scraps get the
+        // two stacks left (2 x 50).
         Assert.Equal(3, dropped["RawMeat"]);
         Assert.Equal(100, dropped["LeatherScraps"]);
     }
