@@ -172,11 +172,11 @@ namespace ValheimUnified
             var now = Time.unscaledTime;
             if (kind == "DirectOffer")
             {
-                var targetActor = p.ReadZDOID(); var target = ZDOMan.instance.GetZDO(targetActor); var to = target?.GetOwner() ?? 0L; ZDO death; long dead;
+                var targetActor = p.ReadZDOID(); var target = ZDOMan.instance.GetZDO(targetActor); var to = target?.GetOwner() ?? 0L; ZDO targetCharacter; long targetPlayerID;
                 // Target must be owned by another compatible peer and within range plus 3 units of
                 // the sender.
-                if (target == null || to == sender || !Network.Actor(to, targetActor, out death, out dead) || !Network.Compatible(to) ||
-                    !Near(character, death, 3f))
+                if (target == null || to == sender || !Network.Actor(to, targetActor, out targetCharacter, out targetPlayerID) || !Network.Compatible(to) ||
+                    !Near(character, targetCharacter, 3f))
                 {
                     Plugin.Log.LogInfo("Map exchange: offer " + id + " refused (target unavailable, incompatible or too far)");
                     Notice(sender, dimension, id, Lang.L("Игрок недоступен для передачи карты или слишком далеко.")); return;
@@ -207,10 +207,10 @@ namespace ValheimUnified
                 var accepted = p.ReadBool();
                 if (!MapTransferRules.Reply(transfer, sender, actor, now)) return;
                 if (!accepted) { Cancel(transfer, Lang.L("Игрок отклонил передачу карты.")); return; }
-                ZDO death = ZDOMan.instance.GetZDO(transfer.FromActor);
+                ZDO fromCharacter = ZDOMan.instance.GetZDO(transfer.FromActor);
                 // The range check at acceptance allows 10 units of slack, since players may move
                 // while the dialog is open.
-                if (death == null || !Near(death, character, 10f)) { Cancel(transfer, Lang.L("Игроки отошли слишком далеко.")); return; }
+                if (fromCharacter == null || !Near(fromCharacter, character, 10f)) { Cancel(transfer, Lang.L("Игроки отошли слишком далеко.")); return; }
                 transfer.Accepted = true; transfer.Expires = now + 60f;
                 Deliver(transfer.To, "Start", dimension, q => { q.Write(id); q.Write(transfer.PlayerID); });
                 Deliver(transfer.From, "Accepted", dimension, q => q.Write(id));

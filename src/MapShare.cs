@@ -174,10 +174,10 @@ internal static class MapShare
         // Direct transfers are handled in every sharing mode.
         if(kind.StartsWith("Direct",StringComparison.Ordinal)){MapExchange.Receive(sender,kind,world,dimension,id,p);return;}
         if(Settings.Get<MapSharingMode>("Map","SharingMode")!=MapSharingMode.Continuous)return;
-        bool server=Network.ServerSide;long sessionPeer=0;
+        bool server=Network.ServerSide;long playerID=0;
         // The host accepts only senders that match the named actor. ServerInit throws if the
         // dimension differs from the loaded map.
-        if(server){if(!Network.Actor(sender,id,out _,out sessionPeer))return;ServerInit(dimension);}
+        if(server){if(!Network.Actor(sender,id,out _,out playerID))return;ServerInit(dimension);}
         else if(sender!=Network.Server||!map||map.m_textureSize!=dimension)return;
         // A client sends its full map once per acknowledgment.
         if(kind=="Ready"){if(!server&&!acknowledged){acknowledged=true;var own=new BitArray(map!.m_explored);own.Or(map.m_exploredOthers);QueueSnapshot(Network.Server,own,Player.m_localPlayer);Plugin.Log.LogInfo($"Shared map: host acknowledged, continuous exchange active (map {dimension})");}return;}
@@ -216,7 +216,7 @@ internal static class MapShare
             {
                 var sourcePins=JsonConvert.DeserializeObject<List<SharedPin>>(json);
                 if(sourcePins is null)return;
-                pins[sessionPeer]=sourcePins.Where(pin=>MapTransferRules.PinType(pin.Type)
+                pins[playerID]=sourcePins.Where(pin=>MapTransferRules.PinType(pin.Type)
                     &&!float.IsNaN(pin.X)&&!float.IsNaN(pin.Y)&&!float.IsNaN(pin.Z)&&pin.Name!=null&&pin.Name.Length<=128).Take(1000).ToList();
                 string broadcast=JsonConvert.SerializeObject(pins);
                 // An unchanged combined set is neither marked dirty nor resent.
@@ -348,9 +348,9 @@ internal static class MapShare
     private static void RenderPins()
     {
         ClearPins();Minimap? m=Minimap.instance;Player? me=Player.m_localPlayer;if(!m||!me)return;
-        foreach(var siteAndPins in pins)
-            if(siteAndPins.Key!=me.GetPlayerID())
-                foreach(var pin in siteAndPins.Value)renderedPins.Add(m.AddPin(new Vector3(pin.X,pin.Y,pin.Z),Shown(m,pin.Type),pin.Name,false,pin.Checked,siteAndPins.Key,default));
+        foreach(var ownerPins in pins)
+            if(ownerPins.Key!=me.GetPlayerID())
+                foreach(var pin in ownerPins.Value)renderedPins.Add(m.AddPin(new Vector3(pin.X,pin.Y,pin.Z),Shown(m,pin.Type),pin.Name,false,pin.Checked,ownerPins.Key,default));
     }
 }
 

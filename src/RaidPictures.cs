@@ -53,9 +53,9 @@ internal static class RaidPictures {
     // wake.
     Setup(); GameObject root = new GameObject("ValheimUnified preview"); root.SetActive(false); root.transform.position = Stage;
     // The flag is restored in finally, even if Instantiate throws.
-    bool synced = ZNetView.m_forceDisableInit; ZNetView.m_forceDisableInit = true; GameObject copy;
+    bool forceDisableInit = ZNetView.m_forceDisableInit; ZNetView.m_forceDisableInit = true; GameObject copy;
     try { copy = UnityEngine.Object.Instantiate(prefab, root.transform, false); } catch { UnityEngine.Object.DestroyImmediate(root); throw; }
-    finally { ZNetView.m_forceDisableInit = synced; }
+    finally { ZNetView.m_forceDisableInit = forceDisableInit; }
     try {
       // Any script left after stripping means no picture.
       Strip(copy); if (copy.GetComponentsInChildren<MonoBehaviour>(true).Length > 0) return null;
