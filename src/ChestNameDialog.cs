@@ -235,11 +235,11 @@ static class ChestNames {
       var sp = cam.WorldToScreenPoint(Top(c));
       // A z of zero or less means the point is behind the camera.
       if (sp.z <= 0) continue;
-      var gui = new GUIContent(name);
-      var sz = plateStyle.CalcSize(gui);
+      var content = new GUIContent(name);
+      var sz = plateStyle.CalcSize(content);
       // GUI y grows downward while screen points grow upward, so y is flipped. The box's bottom
       // edge sits on the point above the chest.
-      GUI.Box(new Rect(sp.x - sz.x / 2f, Screen.height - sp.y - sz.y, sz.x, sz.y), gui, plateStyle);
+      GUI.Box(new Rect(sp.x - sz.x / 2f, Screen.height - sp.y - sz.y, sz.x, sz.y), content, plateStyle);
     }
   }
 

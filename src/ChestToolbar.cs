@@ -74,23 +74,23 @@ namespace ValheimUnified
             // size 32 and gap 4 gives floor(204 / 36) = 5 columns, so 8 slots make 2 rows.
             var columns = Math.Max(1, Math.Min(count, (int)Math.Floor((width + gap) / (size + gap))));
             var rows = (count + columns - 1) / columns;
-            var second = Math.Min(left.y, right.y);
+            var top = Math.Min(left.y, right.y);
             // Keep the rows above the container viewport and below the top of the panel.
             if (clip.width > 0 && clip.height > 0)
-                second = Math.Max(panel.y + gap, Math.Min(second, clip.y - rows * size - (rows - 1) * gap - gap));
+                top = Math.Max(panel.y + gap, Math.Min(top, clip.y - rows * size - (rows - 1) * gap - gap));
             var result = destination ?? new Rect[count];
             if (rows == 1)
             {
-                for (var i = 0; i < 4; i++) result[leftIds[i]] = new Rect(left.x + i * (size + gap), second, size, size);
+                for (var i = 0; i < 4; i++) result[leftIds[i]] = new Rect(left.x + i * (size + gap), top, size, size);
                 // In a single row the right group is aligned to the stack-all button's right edge.
                 var x = right.xMax - (size * rightCount + gap * (rightCount - 1));
-                for (var i = 0; i < rightCount; i++) result[rightIds[i]] = new Rect(x + i * (size + gap), second, size, size);
+                for (var i = 0; i < rightCount; i++) result[rightIds[i]] = new Rect(x + i * (size + gap), top, size, size);
             }
             else for (var i = 0; i < count; i++)
                 {
                     var destinationId = i < 4 ? leftIds[i] : rightIds[i - 4];
                     // Wrapped rows start at left.x and run row by row, with the left group first.
-                    result[destinationId] = new Rect(left.x + i % columns * (size + gap), second + i / columns * (size + gap), size, size);
+                    result[destinationId] = new Rect(left.x + i % columns * (size + gap), top + i / columns * (size + gap), size, size);
                 }
             return result;
         }

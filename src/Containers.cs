@@ -132,13 +132,13 @@ namespace ValheimUnified
             // The nearest one wins.
             return CraftingStation.m_allStations
                 .Where(s => s && Utils.GetPrefabName(s.gameObject) == "piece_workbench"
-                    && FlatDistance(s.transform.position, position) < s.GetStationBuildRange())
-                .OrderBy(s => FlatDistance(s.transform.position, position))
+                    && Distance(s.transform.position, position) < s.GetStationBuildRange())
+                .OrderBy(s => Distance(s.transform.position, position))
                 .FirstOrDefault();
         }
 
         // The distance every range check here uses.
-        internal static float FlatDistance(Vector3 a, Vector3 b)
+        internal static float Distance(Vector3 a, Vector3 b)
         {
             // A full 3-D distance, with height included.
             return Vector3.Distance(a, b);
@@ -168,11 +168,11 @@ namespace ValheimUnified
                 // no bench in plain range: look again with the slack added
                 bench = CraftingStation.m_allStations
                     .Where(s => s && Utils.GetPrefabName(s.gameObject) == "piece_workbench"
-                        && FlatDistance(s.transform.position, playerPosition) < s.GetStationBuildRange() + slack)
-                    .OrderBy(s => FlatDistance(s.transform.position, playerPosition)).FirstOrDefault();
+                        && Distance(s.transform.position, playerPosition) < s.GetStationBuildRange() + slack)
+                    .OrderBy(s => Distance(s.transform.position, playerPosition)).FirstOrDefault();
             }
             // The chest is measured from the bench, not from the player.
-            return bench != null && FlatDistance(bench.transform.position, c.transform.position) <= bench.GetStationBuildRange() + slack;
+            return bench != null && Distance(bench.transform.position, c.transform.position) <= bench.GetStationBuildRange() + slack;
         }
 
         // The deposit counterpart of ResourceAllowed: a plain range, or the nearest workbench's
@@ -185,7 +185,7 @@ namespace ValheimUnified
             }
             CraftingStation bench = Workbench(position);
             // No slack applies here. With no bench in reach, nothing is in range.
-            return bench && FlatDistance(bench.transform.position, c.transform.position) <= bench.GetStationBuildRange();
+            return bench && Distance(bench.transform.position, c.transform.position) <= bench.GetStationBuildRange();
         }
 
         // Open to this player: valid, ordinary, not in use elsewhere, access and ward allowed.

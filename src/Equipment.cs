@@ -273,14 +273,14 @@ namespace ValheimUnified
             if (!player || !ReferenceEquals(player, Player.m_localPlayer) ||
                 !player.m_nview || !player.m_nview.IsValid() ||
                 !player.m_nview.IsOwner()) return;
-            bool z = false;
+            bool written = false;
             int w = Worn(player);
             if (force || !ReferenceEquals(player, published) || w != worn)
             {
                 worn = w;
                 string packet = JsonConvert.SerializeObject(LocalFacts(player));
-                z = !ReferenceEquals(player, published) || packet != local;
-                if (z)
+                written = !ReferenceEquals(player, published) || packet != local;
+                if (written)
                 {
                     // Kept within the 16000-character limit that Facts enforces when reading. With
                     // "[]" peers see only the vanilla slot fields.
@@ -295,7 +295,7 @@ namespace ValheimUnified
                     local = packet;
                 }
             }
-            bool setup = false;
+            bool rulesChanged = false;
             // Toggling a section or editing its bindings changes bonuses without any equipment
             // change, so both are tracked per section.
             for (int i = 0; i < Sections.Length; i++)
@@ -303,9 +303,9 @@ namespace ValheimUnified
                 bool active = Modules.Active(Sections[i]);
                 string raw = Settings.Get<string>(Sections[i], Key);
                 if (active != lastOn[i] || !string.Equals(raw, lastRules[i]))
-                { lastOn[i] = active; lastRules[i] = raw; setup = true; }
+                { lastOn[i] = active; lastRules[i] = raw; rulesChanged = true; }
             }
-            if (z | setup)
+            if (written | rulesChanged)
             {
                 StatModifiers.Invalidate();
                 RefreshVitals(player);

@@ -73,17 +73,17 @@ namespace ValheimUnified
         {
             Transform parent=root.parent;
             int end=parent.childCount-1;
-            var names=new[]{
+            var panels=new[]{
                 gui.m_variantDialog?gui.m_variantDialog.transform:null,
                 gui.m_skillsDialog?gui.m_skillsDialog.transform:null,
                 gui.m_textsDialog?gui.m_textsDialog.transform:null,
                 gui.m_splitDialog?gui.m_splitDialog.transform:null,
                 gui.m_trophiesPanel?gui.m_trophiesPanel.transform:null,
                 gui.m_achievementsPanel?gui.m_achievementsPanel.transform:null};
-            int[] dialogs=new int[names.Length];
-            for(int i=0;i<names.Length;i++)
+            int[] dialogs=new int[panels.Length];
+            for(int i=0;i<panels.Length;i++)
             {
-                Transform branch=Branch(parent,names[i]);
+                Transform branch=Branch(parent,panels[i]);
                 // Dialogs sharing a branch with the native panels are skipped, so root is never
                 // pushed under the inventory panels themselves.
                 bool native=branch && (branch==Branch(parent,gui.m_player) ||

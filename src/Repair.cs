@@ -303,10 +303,10 @@ namespace ValheimUnified
             }
 
             // Without a station, as under the cheat, no effect is played.
-            CraftingStation repaired = p.GetCurrentCraftingStation();
-            if (repaired)
+            CraftingStation station = p.GetCurrentCraftingStation();
+            if (station)
             {
-                repaired.m_repairItemDoneEffects.Create(repaired.transform.position, Quaternion.identity);
+                station.m_repairItemDoneEffects.Create(station.transform.position, Quaternion.identity);
             }
 
             List<Part> paid = spend.Select(kv => new Part { Item = kv.Key, Amount = kv.Value }).ToList();

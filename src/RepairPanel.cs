@@ -212,12 +212,12 @@ namespace ValheimUnified
             // keeps Tile from indexing an empty array.
             int needed = parts != null && gui.m_recipeRequirementList.Length > 0 ? parts.Count : 0;
             // Tiles with 8 px gaps: three 64 px tiles give 208.
-            float columns = needed * tile.x + Math.Max(0, needed - 1) * 8;
+            float tilesWidth = needed * tile.x + Math.Max(0, needed - 1) * 8;
             Vector2 first = title.GetPreferredValues(heading);
             Vector2 message = any ? body.GetPreferredValues(body.text) : Vector2.zero;
             Vector2 line = hint.GetPreferredValues(hint.text);
             // The widest row plus 14 px padding on each side.
-            float width = Mathf.Max(first.x, message.x, line.x, columns) + 28f;
+            float width = Mathf.Max(first.x, message.x, line.x, tilesWidth) + 28f;
             // Layout runs downward from the top edge as negative offsets; at the end, -top is the
             // panel height.
             float top = -14;

@@ -50,8 +50,8 @@ namespace ValheimUnified
                 // The checked multiply throws OverflowException for huge multi-craft amounts
                 // rather than wrapping to a negative need.
                 int need = checked(req.GetAmount(level) * multiplier);
-                int raw = -1;
-                int rawTotal = 0;
+                int quality = -1;
+                int total = 0;
                 if (one)
                 {
                     // In one-ingredient mode, the lowest quality whose inventory plus chest count
@@ -61,27 +61,27 @@ namespace ValheimUnified
                         int count = player.GetInventory().CountItems(name, q, true) + Containers.Count(player, name, q);
                         if (count >= need)
                         {
-                            raw = q;
-                            rawTotal = count;
+                            quality = q;
+                            total = count;
                             break;
                         }
                     }
                 }
                 else
                 {
-                    rawTotal = player.GetInventory().CountItems(name, -1, true) + Containers.Count(player, name, -1);
+                    total = player.GetInventory().CountItems(name, -1, true) + Containers.Count(player, name, -1);
                 }
                 // The amount is only what the inventory lacks. For example, need 10 with 4 in the
-                // inventory gives 6. A raw value of -1 counts every quality.
-                int playerQuality = player.GetInventory().CountItems(name, raw, true);
+                // inventory gives 6. A quality of -1 counts every quality.
+                int inInventory = player.GetInventory().CountItems(name, quality, true);
                 var need0 = new Need
                 {
                     Name = name, Prefab = Utils.GetPrefabName(req.m_resItem.gameObject),
-                    Amount = Math.Max(0, need - playerQuality), Quality = raw
+                    Amount = Math.Max(0, need - inInventory), Quality = quality
                 };
                 if (one)
                 {
-                    if (rawTotal >= need)
+                    if (total >= need)
                     {
                         // An empty list means the inventory alone suffices, and Gate lets that
                         // through without leases.

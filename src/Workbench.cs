@@ -74,8 +74,8 @@ namespace ValheimUnified {
       // the native button behaviour is kept.
       if (mode == RepairMode.OnEnter || mode == RepairMode.Off) {
         if (!Repair.Paid) return false;
-        var take = Repair.Broken(gui, player);
-        if (take.Count > 0) Repair.Fix(gui, take.Take(1).ToList(), false, () => Repair.One(InventoryGui.instance, take[0]));
+        var broken = Repair.Broken(gui, player);
+        if (broken.Count > 0) Repair.Fix(gui, broken.Take(1).ToList(), false, () => Repair.One(InventoryGui.instance, broken[0]));
         else player.Message(MessageHud.MessageType.Center, Lang.L("Чинить нечего"));
         return true;
       }

@@ -483,11 +483,11 @@ namespace AlraRen
                         HarmonyLib.Patches existing = HarmonyLib.Harmony.GetPatchInfo(base_);
                         if (existing != null)
                         {
-                            foreach (HarmonyLib.Patch pre in existing.Postfixes)
+                            foreach (HarmonyLib.Patch post in existing.Postfixes)
                             {
                                 // Only this mod's own postfix named Base counts. One check covers
                                 // both patches, since they are applied together.
-                                if (pre.owner == Patcher.Id && pre.PatchMethod.Name == "Base")
+                                if (post.owner == Patcher.Id && post.PatchMethod.Name == "Base")
                                 {
                                     return;
                                 }
@@ -886,11 +886,11 @@ namespace AlraRen
                         // cell.
                         if (item.m_gridPos.y >= Below)
                         {
-                            string[] idx = was.Split(',');
+                            string[] parts = was.Split(',');
                             int x, y;
                             // A malformed or negative note leaves the item where it is.
-                            if (idx.Length == 2 && int.TryParse(idx[0], out x) &&
-                                int.TryParse(idx[1], out y) && x >= 0 && y >= 0)
+                            if (parts.Length == 2 && int.TryParse(parts[0], out x) &&
+                                int.TryParse(parts[1], out y) && x >= 0 && y >= 0)
                             {
                                 item.m_gridPos = new Vector2i(x, y);
                                 back++;
@@ -1016,12 +1016,12 @@ namespace AlraRen
                     // Hotbar9-12 with their default keys, unless already there.
                     for (int k = Vanilla + 1; k <= Most; k++)
                     {
-                        string row = "Hotbar" + k;
+                        string name = "Hotbar" + k;
                         string path = Path(Default(k));
                         // A button already present is kept as it is, along with its key.
-                        if (path != null && !buttons.Contains(row))
+                        if (path != null && !buttons.Contains(name))
                         {
-                            add.Invoke(input, new object[] { row, path, false,
+                            add.Invoke(input, new object[] { name, path, false,
                                 true, false, 0f, 0f });
                         }
                     }

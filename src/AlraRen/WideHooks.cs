@@ -33,7 +33,7 @@ namespace AlraRen
 		{
 			if (__instance != Player.m_localPlayer || !Wide.On()) return;
 			int columns = __instance.GetInventory().m_width;
-			bool? fight = null;
+			bool? takeInput = null;
 			// Keys 9 to 12 only, capped by the current width; with width 10 only keys 9 and 10 are
 			// checked.
 			for (int key = 9; key <= columns && key <= 12; key++)
@@ -41,8 +41,8 @@ namespace AlraRen
 				if (!Wide.Pressed(key)) continue;
 				// TakeInput is asked at most once per frame, and only once a key is pressed; every
 				// pressed key shares that answer.
-				fight ??= __instance.TakeInput();
-				if (fight.GetValueOrDefault()) __instance.UseHotbarItem(key);
+				takeInput ??= __instance.TakeInput();
+				if (takeInput.GetValueOrDefault()) __instance.UseHotbarItem(key);
 			}
 		}
 
