@@ -313,10 +313,10 @@ internal static class CraftFilter
             return;
         Rect bounds = InventoryPanel.Bounds(viewport);
         // Scale against 1080 rows: 1440 gives 1.33; below 648 it stays 0.6.
-        float slot = Mathf.Clamp(Screen.height / 1080f, 0.6f, 2f);
+        float scale = Mathf.Clamp(Screen.height / 1080f, 0.6f, 2f);
         float size = Settings.Get<float>("CraftingFilter", "IconSize")
-            * slot;
-        float gap = 4f * slot;
+            * scale;
+        float gap = 4f * scale;
         RectTransform repair = target.m_repairButton
             ? target.m_repairButton.transform as RectTransform
             : null;
@@ -413,9 +413,9 @@ internal static class CraftFilter
         {
             InventoryButton button = panel.Buttons[categories.Count + 2];
             Rect anchor = new(
-                Mathf.Clamp(area.x - 30f * slot, 4f,
-                    Math.Max(4f, Screen.width - 110f * slot)),
-                area.y, 110f * slot, 32f * slot);
+                Mathf.Clamp(area.x - 30f * scale, 4f,
+                    Math.Max(4f, Screen.width - 110f * scale)),
+                area.y, 110f * scale, 32f * scale);
             Show(button, displayed);
             button.Place(anchor);
             button.Tip.m_text = Lang.L("Категория: ")
@@ -427,8 +427,8 @@ internal static class CraftFilter
                 first = Mathf.Clamp(first, 0,
                     Math.Max(0, categories.Count - visible));
                 bool scroll = visible < categories.Count;
-                float rowHeight = 32f * slot;
-                Rect popup = InventoryPanel.Popup(anchor, 240f * slot,
+                float rowHeight = 32f * scale;
+                Rect popup = InventoryPanel.Popup(anchor, 240f * scale,
                     (visible + (scroll ? 2 : 0)) * rowHeight,
                     Screen.width, Screen.height);
                 float rowY = popup.y;

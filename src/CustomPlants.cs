@@ -55,10 +55,10 @@ namespace ValheimUnified
             // Trees always qualify. Other destructibles qualify only if chop damage can affect
             // them and they are not of the Character type.
             if (p.GetComponent<TreeBase>()) return true;
-            Destructible break_ = p.GetComponent<Destructible>();
-            return break_ && break_.m_destructibleType != DestructibleType.Character
-                && break_.m_damages.m_chop != HitData.DamageModifier.Immune
-                && break_.m_damages.m_chop != HitData.DamageModifier.Ignore;
+            Destructible destructible = p.GetComponent<Destructible>();
+            return destructible && destructible.m_destructibleType != DestructibleType.Character
+                && destructible.m_damages.m_chop != HitData.DamageModifier.Immune
+                && destructible.m_damages.m_chop != HitData.DamageModifier.Ignore;
         }
 
         internal static bool Wild(GameObject p)
@@ -204,15 +204,15 @@ namespace ValheimUnified
             if (!pieces) return;
             // The key covers the scene instance and every setting involved. The table is rebuilt
             // only when one of them changes.
-            string state_ = ZNetScene.instance.GetInstanceID() + "|" + Settings.Get<string>("CustomPlants", "Saplings") + "|" +
+            string key = ZNetScene.instance.GetInstanceID() + "|" + Settings.Get<string>("CustomPlants", "Saplings") + "|" +
                 Settings.Get<string>("CustomPlants", "WildPlants") + "|" + Settings.Get<int>("CustomPlants", "SaplingCost") + "|"
                 + Settings.Get<int>("CustomPlants", "WildCost") + "|" + Settings.Get<bool>("CustomPlants", "CultivatedOnly") + "|"
                 + Settings.Get<bool>("CustomPlants", "WildCultivatedOnly");
-            if (state_ == state && table == pieces && scene == ZNetScene.instance) return;
+            if (key == state && table == pieces && scene == ZNetScene.instance) return;
             // Entries are unlisted before the rebuild, but runtime Piece components survive until
             // Drop(keep) at the end, so they can be reused.
             Unlist();
-            state = state_;
+            state = key;
             table = pieces;
             scene = ZNetScene.instance;
 
@@ -236,12 +236,12 @@ namespace ValheimUnified
             {
                 GameObject plant = ZNetScene.instance.GetPrefab(id);
                 if (!Wild(plant)) { Plugin.Log.LogWarning("New plantings:" + id + " is not a pickable plant - skipped."); continue; }
-                Piece exists;
-                ours.TryGetValue(plant, out exists);
+                Piece ourPiece;
+                ours.TryGetValue(plant, out ourPiece);
                 Piece original = plant.GetComponent<Piece>();
                 // A wild plant that already has its own live Piece is listed unchanged, and its
                 // cost is left alone.
-                if (!exists && original && !dying.Contains(original))
+                if (!ourPiece && original && !dying.Contains(original))
                 {
                     if (!table.m_pieces.Contains(plant))
                     {
@@ -253,15 +253,15 @@ namespace ValheimUnified
                 ItemDrop item = plant.GetComponent<Pickable>().m_itemPrefab.GetComponent<ItemDrop>();
                 if (!item) continue;
                 // The Piece is added to the prefab itself and is kept in ours across rebuilds.
-                if (!exists) ours[plant] = exists = plant.AddComponent<Piece>();
+                if (!ourPiece) ours[plant] = ourPiece = plant.AddComponent<Piece>();
                 keep.Add(plant);
-                exists.m_name = item.m_itemData.m_shared.m_name;
-                exists.m_description = Lang.Token("vu_wildplant_desc", () => Lang.L("Посадка собираемого растения"));
-                exists.m_icon = item.m_itemData.GetIcon();
-                exists.m_groundOnly = true;
-                exists.m_cultivatedGroundOnly = Settings.Get<bool>("CustomPlants", "WildCultivatedOnly");
-                exists.m_category = Piece.PieceCategory.Misc;
-                exists.m_resources = new[] { new Piece.Requirement
+                ourPiece.m_name = item.m_itemData.m_shared.m_name;
+                ourPiece.m_description = Lang.Token("vu_wildplant_desc", () => Lang.L("Посадка собираемого растения"));
+                ourPiece.m_icon = item.m_itemData.GetIcon();
+                ourPiece.m_groundOnly = true;
+                ourPiece.m_cultivatedGroundOnly = Settings.Get<bool>("CustomPlants", "WildCultivatedOnly");
+                ourPiece.m_category = Piece.PieceCategory.Misc;
+                ourPiece.m_resources = new[] { new Piece.Requirement
                     { m_resItem = item, m_amount = Settings.Get<int>("CustomPlants", "WildCost"), m_recover = false } };
                 if (!table.m_pieces.Contains(plant))
                 {

@@ -15,8 +15,8 @@ namespace ValheimUnified {
       // Registering twice on the same Skills instance adds nothing.
       if (skills.m_skills.Any(s => s.m_skill == Type)) return;
       // Borrows the swim skill's icon; with no swim entry the icon stays null.
-      Skills.SkillDef muted = skills.m_skills.FirstOrDefault(s => s.m_skill == Skills.SkillType.Swim);
-      skills.m_skills.Add(new Skills.SkillDef { m_skill = Type, m_icon = muted != null ? muted.m_icon : null,
+      Skills.SkillDef swim = skills.m_skills.FirstOrDefault(s => s.m_skill == Skills.SkillType.Swim);
+      skills.m_skills.Add(new Skills.SkillDef { m_skill = Type, m_icon = swim != null ? swim.m_icon : null,
         m_description = Lang.Token("vu_skill_diving_desc",
           () => Lang.L("Увеличивает объём лёгких. Развивается при погружении под воду.")), m_increseStep = 1f });
     }

@@ -23,11 +23,11 @@ internal static class ExtraSkills
     internal static void Register(Skills skills)
     {
         // The Swim and Run definitions lend their icons when the prefab lookup yields none.
-        var ocean = skills.m_skills.FirstOrDefault(s => s.m_skill == Skills.SkillType.Swim);
-        var arts = skills.m_skills.FirstOrDefault(s => s.m_skill == Skills.SkillType.Run);
-        Add(skills, Sailing, Icon("Karve") ?? ocean?.m_icon, Lang.Token("vu_skill_sailing_desc",
+        var swim = skills.m_skills.FirstOrDefault(s => s.m_skill == Skills.SkillType.Swim);
+        var run = skills.m_skills.FirstOrDefault(s => s.m_skill == Skills.SkillType.Run);
+        Add(skills, Sailing, Icon("Karve") ?? swim?.m_icon, Lang.Token("vu_skill_sailing_desc",
             () => Lang.L("Корабль под рукой морехода идёт быстрее, с него видно дальше. Развивается, пока вы правите идущим кораблём.")));
-        Add(skills, Cartography, Icon("piece_cartographytable") ?? arts?.m_icon, Lang.Token("vu_skill_cartography_desc",
+        Add(skills, Cartography, Icon("piece_cartographytable") ?? run?.m_icon, Lang.Token("vu_skill_cartography_desc",
             () => Lang.L("Расширяет обзор, открывающий карту. Развивается при открытии новых мест.")));
     }
 

@@ -54,11 +54,11 @@ internal static class Farming
             return;
         }
 
-        ZNetView zone = piece.GetComponent<ZNetView>();
+        ZNetView view = piece.GetComponent<ZNetView>();
         // Only the owner of the network object writes the stamp.
-        if (zone && zone.IsValid() && zone.IsOwner())
+        if (view && view.IsValid() && view.IsOwner())
         {
-            zone.GetZDO().Set(LevelKey, Level(p));
+            view.GetZDO().Set(LevelKey, Level(p));
         }
     }
 

@@ -144,9 +144,9 @@ namespace ValheimUnified
             var player = Player.m_localPlayer;
             if (player && player.m_nview && player.m_nview.IsValid() && player.m_nview.IsOwner())
             {
-                var z0 = player.m_nview.GetZDO();
+                var zdo = player.m_nview.GetZDO();
                 // Writes only when the flag is set, which avoids a needless ZDO change.
-                if (z0.GetBool(RowerKey, false)) z0.Set(RowerKey, false);
+                if (zdo.GetBool(RowerKey, false)) zdo.Set(RowerKey, false);
             }
         }
 
@@ -185,8 +185,8 @@ namespace ValheimUnified
         {
             // Only the ZDO owner writes. On other machines this does nothing.
             if (!s.m_nview || !s.m_nview.IsValid() || !s.m_nview.IsOwner()) return;
-            var z0 = s.m_nview.GetZDO();
-            if ((z0.GetInt(FastKey, 0) == 1) != value) z0.Set(FastKey, value ? 1 : 0);
+            var zdo = s.m_nview.GetZDO();
+            if ((zdo.GetInt(FastKey, 0) == 1) != value) zdo.Set(FastKey, value ? 1 : 0);
         }
 
         internal static void Physics(Ship s)
@@ -218,12 +218,12 @@ namespace ValheimUnified
             foreach (Player player in s.m_players)
             {
                 if (!player || !player.m_nview || !player.m_nview.IsValid()) continue;
-                var z0 = player.m_nview.GetZDO();
+                var zdo = player.m_nview.GetZDO();
                 // The helmsman supplies the skill and is never counted as a rower.
                 if (user != 0 && player.GetPlayerID() == user)
                     skill = Settings.Get<bool>("Sailing", "Skill")
-                        ? Mathf.Clamp01(z0.GetFloat(SkillKey, 0)) : 0;
-                else if (aboard || z0.GetBool(RowerKey, false))
+                        ? Mathf.Clamp01(zdo.GetFloat(SkillKey, 0)) : 0;
+                else if (aboard || zdo.GetBool(RowerKey, false))
                     rowers++;
             }
             if (!Settings.Get<bool>("Sailing", "Rowers")) rowers = 0;
@@ -289,21 +289,21 @@ namespace ValheimUnified
             var player = Player.m_localPlayer;
             if (!player || !player.m_nview || !player.m_nview.IsValid()) return;
             ShipExtras.Tick(player);
-            var z0 = player.m_nview.GetZDO();
+            var zdo = player.m_nview.GetZDO();
             var ship = player.GetControlledShip();
             // A rower sits attached to a ship without steering it.
             bool toBench = player.IsAttachedToShip() && ship == null && player.IsAttached();
             // Also rewrites when the ZDO disagrees with the cached value.
-            if (toBench != rowing || z0.GetBool(RowerKey, false) != toBench)
+            if (toBench != rowing || zdo.GetBool(RowerKey, false) != toBench)
             {
                 rowing = toBench;
-                z0.Set(RowerKey, toBench);
+                zdo.Set(RowerKey, toBench);
             }
             if (ship)
             {
                 // Rounding to hundredths limits ZDO writes to changes of at least 0.01.
                 float skill = Mathf.Round(ExtraSkills.Factor(player, ExtraSkills.Sailing) * 100f) / 100f;
-                if (skill != skillShown) { skillShown = skill; z0.Set(SkillKey, skill); }
+                if (skill != skillShown) { skillShown = skill; zdo.Set(SkillKey, skill); }
                 // Experience accrues only above 1 m/s (sqrMagnitude > 1).
                 if (Settings.Get<bool>("Sailing", "Skill") && ship.m_speed != Ship.Speed.Stop
                     && ship.m_body && ship.m_body.linearVelocity.sqrMagnitude > 1f)
@@ -369,9 +369,9 @@ namespace ValheimUnified
         {
             // On is set only while Sailing.Tick runs and is cleared by Reset.
             if (!Sailing.On) return;
-            var z0 = __instance.m_nview;
+            var nview = __instance.m_nview;
             // Only the owner simulates the ship, so forces are written only there.
-            if (!z0 || !z0.IsValid() || !z0.IsOwner()) return;
+            if (!nview || !nview.IsValid() || !nview.IsOwner()) return;
             try { Sailing.Physics(__instance); }
             catch (Exception ex) { Modules.Fault("Sailing", "Physics", ex); }
         }

@@ -69,8 +69,8 @@ namespace ValheimUnified
       s.m_body.linearVelocity = Damp(s.m_body.linearVelocity, up, 0.85f);
       // Only spin about the ship's up axis is cut, by 15% per step. Tilting about other axes is
       // untouched.
-      Vector3 roll = Vector3.Project(s.m_body.angularVelocity, up);
-      s.m_body.angularVelocity -= roll * 0.15f;
+      Vector3 spin = Vector3.Project(s.m_body.angularVelocity, up);
+      s.m_body.angularVelocity -= spin * 0.15f;
     }
 
     internal static int ExtraRows(Ship s)

@@ -188,8 +188,8 @@ internal static class SurfaceCatalog
             var properties = item.Value.GetTexturePropertyNames();
             // Prefers _MainTex, then _BaseMap, then any texture property; with none, the entry has
             // no texture.
-            var texture = (properties.FirstOrDefault(p => p == "_MainTex") ?? properties.FirstOrDefault(p => p == "_BaseMap") ?? properties.FirstOrDefault());
-            Surfaces.Add(new() { Id = "Material:" + item.Key, Name = Lang.L("Материал: ") + item.Key, Texture = texture == null ? null : item.Value.GetTexture(texture) });
+            var property = (properties.FirstOrDefault(p => p == "_MainTex") ?? properties.FirstOrDefault(p => p == "_BaseMap") ?? properties.FirstOrDefault());
+            Surfaces.Add(new() { Id = "Material:" + item.Key, Name = Lang.L("Материал: ") + item.Key, Texture = property == null ? null : item.Value.GetTexture(property) });
         }
         Effects.Add(new() { Id = "RunSpeed", Name = Lang.L("Скорость бега / хода, %"), Value = true });
         Effects.Add(new() { Id = "Comfort", Name = Lang.L("Минимальный комфорт, уровень"), Value = true });

@@ -24,9 +24,9 @@ namespace ValheimUnified {
       grass = false; clutter = null;
       // Destroyed profiles compare as false in Unity and are skipped.
       foreach (var entry in dirt) if (entry.Key) {
-        var begin = entry.Key.bloom.settings;
-        begin.lensDirt.intensity = entry.Value;
-        entry.Key.bloom.settings = begin;
+        var bloom = entry.Key.bloom.settings;
+        bloom.lensDirt.intensity = entry.Value;
+        entry.Key.bloom.settings = bloom;
       }
       dirt.Clear(); next = 0f;
     }
@@ -65,9 +65,9 @@ namespace ValheimUnified {
       }
       if (!Settings.Get<bool>("Tools", "DisableLensDirt")) {
         foreach (var entry in dirt) if (entry.Key) {
-          var begin = entry.Key.bloom.settings;
-          begin.lensDirt.intensity = entry.Value;
-          entry.Key.bloom.settings = begin;
+          var bloom = entry.Key.bloom.settings;
+          bloom.lensDirt.intensity = entry.Value;
+          entry.Key.bloom.settings = bloom;
         }
         dirt.Clear(); return;
       }

@@ -24,18 +24,18 @@ namespace ValheimUnified
             {
                 throw new ArgumentException(Lang.L("Неподдерживаемая версия PlanetApi."));
             }
-            MethodInfo initiallyLoaded = api.GetProperty("Active", BindingFlags.Public | BindingFlags.Static)?.GetGetMethod();
-            MethodInfo methodLoaded = api.GetMethod("OnSurface", BindingFlags.Public | BindingFlags.Static,
+            MethodInfo activeGetter = api.GetProperty("Active", BindingFlags.Public | BindingFlags.Static)?.GetGetMethod();
+            MethodInfo onSurface = api.GetMethod("OnSurface", BindingFlags.Public | BindingFlags.Static,
                 null, new[] { typeof(Vector3) }, null);
-            if (initiallyLoaded == null || initiallyLoaded.ReturnType != typeof(bool) ||
-                methodLoaded == null || methodLoaded.ReturnType != typeof(bool))
+            if (activeGetter == null || activeGetter.ReturnType != typeof(bool) ||
+                onSurface == null || onSurface.ReturnType != typeof(bool))
             {
                 throw new ArgumentException(Lang.L("PlanetApi: отсутствует Active/OnSurface."));
             }
             // Typed delegates avoid a reflection Invoke on every query. CreateDelegate throws if a
             // signature does not match.
-            active = (Func<bool>)Delegate.CreateDelegate(typeof(Func<bool>), initiallyLoaded);
-            surface = (Func<Vector3, bool>)Delegate.CreateDelegate(typeof(Func<Vector3, bool>), methodLoaded);
+            active = (Func<bool>)Delegate.CreateDelegate(typeof(Func<bool>), activeGetter);
+            surface = (Func<Vector3, bool>)Delegate.CreateDelegate(typeof(Func<Vector3, bool>), onSurface);
         }
 
         internal WaterSpace Space(Vector3 point)
