@@ -50,15 +50,15 @@ namespace ValheimUnified
 				GameObject source = ZNetScene.instance?.GetPrefab(prefab);
 				if (!source || !source.GetComponent<Character>()) throw new ArgumentException(Lang.L("Неизвестное существо."));
 				List<DropRule> visible = ScopeRules(scope);
-				bool withinWorld = Own(visible, prefab);
+				bool customized = Own(visible, prefab);
 				// A world view with no rule of its own inherits the game-wide rule.
-				bool fromGlobal = !withinWorld && scope == "world" && Own(Rules.GameDrops, prefab);
+				bool fromGlobal = !customized && scope == "world" && Own(Rules.GameDrops, prefab);
 				// A game view reports when this world's own rule overrides it.
 				bool onWorld = scope == "game" && Own(WorldProfile.WorldDrops(), prefab);
-				List<DropRule> rows = withinWorld ? RowsOf(visible, prefab) : fromGlobal ? RowsOf(Rules.GameDrops, prefab) : new List<DropRule>();
+				List<DropRule> rows = customized ? RowsOf(visible, prefab) : fromGlobal ? RowsOf(Rules.GameDrops, prefab) : new List<DropRule>();
 				// With no custom rule in either scope, the creature prefab's built-in drops are
 				// shown.
-				if (!withinWorld && !fromGlobal)
+				if (!customized && !fromGlobal)
 				{
 					CharacterDrop drops = source.GetComponent<CharacterDrop>();
 					if (drops)
@@ -67,7 +67,7 @@ namespace ValheimUnified
 				}
 				// Game scope needs only host rights; world scope also needs a nonzero world id.
 				bool writable = scope == "game" ? GameHost : Network.ServerSide && WorldProfile.WorldId != 0;
-				return JsonConvert.SerializeObject(new { Success = true, Scope = scope, Scopes = DropScopes, Host = writable, Customized = withinWorld, Inherited = fromGlobal, OverriddenByWorld = onWorld, Enabled = Settings.Get<bool>("Drops", "Enabled"), Rows = rows });
+				return JsonConvert.SerializeObject(new { Success = true, Scope = scope, Scopes = DropScopes, Host = writable, Customized = customized, Inherited = fromGlobal, OverriddenByWorld = onWorld, Enabled = Settings.Get<bool>("Drops", "Enabled"), Rows = rows });
 			}
 			catch (Exception error) { return JsonConvert.SerializeObject(new { Success = false, Message = error.Message }); }
 		}

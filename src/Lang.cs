@@ -91,7 +91,7 @@ namespace ValheimUnified
             catch { return "English"; }
         }
 
-        private static System.Reflection.FieldInfo words;
+        private static System.Reflection.FieldInfo translationsField;
 
         /// <summary>Reads the language setting; on a switch rewrites the game words and tells the listeners.</summary>
         internal static void Refresh()
@@ -105,13 +105,13 @@ namespace ValheimUnified
                 !string.Equals(GameLanguage(), "Russian", StringComparison.OrdinalIgnoreCase));
             // The first call always counts as a switch, so Generation becomes 1 and every game
             // word is written.
-            var first = updated != English || Generation == 0;
-            if (first) { English = updated; Generation++; }
+            var switched = updated != English || Generation == 0;
+            if (switched) { English = updated; Generation++; }
             // Without a switch the words are written only if the game's table has lost them.
-            if (tokens.Count > 0) WriteWords(first);
+            if (tokens.Count > 0) WriteWords(switched);
             // Listeners are not called on the first call or when nothing changed; each runs in its
             // own try, so one failure does not stop the rest.
-            if (!first || Generation == 1 || Changed == null) return;
+            if (!switched || Generation == 1 || Changed == null) return;
             foreach (Action handler in Changed.GetInvocationList())
                 try { handler(); }
                 catch (Exception e) { Plugin.Log.LogWarning("Language switch: " + e.Message); }
@@ -182,9 +182,9 @@ namespace ValheimUnified
 
         private static Dictionary<string, string> Words()
         {
-            if (words == null) words = typeof(Localization).GetField("m_translations",
+            if (translationsField == null) translationsField = typeof(Localization).GetField("m_translations",
                 BindingFlags.Instance | BindingFlags.NonPublic);
-            return words == null ? null : words.GetValue(Localization.instance) as Dictionary<string, string>;
+            return translationsField == null ? null : translationsField.GetValue(Localization.instance) as Dictionary<string, string>;
         }
 
         private static void Write(Dictionary<string, string> table, string key, Func<string> text)

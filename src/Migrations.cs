@@ -179,8 +179,8 @@ namespace ValheimUnified
                 var work = new Dictionary<string, string>(had);
                 // The present list is seeded so the old switch extends the owner's list rather
                 // than an empty one.
-                if (Settings.Entries.TryGetValue(WildList, out ConfigEntryBase list1))
-                    work[WildList] = TomlTypeConverter.ConvertToString(list1.BoxedValue, typeof(string));
+                if (Settings.Entries.TryGetValue(WildList, out ConfigEntryBase wildListEntry))
+                    work[WildList] = TomlTypeConverter.ConvertToString(wildListEntry.BoxedValue, typeof(string));
                 if (Rewrite(work) == 0) return;
 
                 int moved = 0;

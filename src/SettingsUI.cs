@@ -341,8 +341,8 @@ namespace ValheimUnified
             GUILayout.BeginHorizontal();
             // Example: 1000 units and 8 groups give 1000/8 − 4 = 121, clamped to 110–190, so 8
             // buttons fit per row.
-            float buttons = compact ? 46f : Mathf.Clamp(width / Math.Max(1, groups.Count) - 4f, 110f, 190f);
-            int per = Math.Max(1, (int)(width / (buttons + 4f)));
+            float buttonWidth = compact ? 46f : Mathf.Clamp(width / Math.Max(1, groups.Count) - 4f, 110f, 190f);
+            int per = Math.Max(1, (int)(width / (buttonWidth + 4f)));
             int inRow = 0;
             foreach (KeyValuePair<MenuGroups.Group, List<string>> group in groups)
             {
@@ -350,7 +350,7 @@ namespace ValheimUnified
                 inRow++; MenuGroups.Group g = group.Key; string first = group.Value[0];
                 // A group button opens the group's first section. No group is highlighted while
                 // searching.
-                if (GroupButton(g, "", compact, buttons, g == current && navSearch.Length == 0)) Select(first);
+                if (GroupButton(g, "", compact, buttonWidth, g == current && navSearch.Length == 0)) Select(first);
             }
             GUILayout.FlexibleSpace();
             GUILayout.EndHorizontal();
@@ -1197,7 +1197,7 @@ namespace ValheimUnified
         {
             // Evaluated before anything is written, while Rules.Plants still holds the rules in
             // force.
-            bool restn = only == null && RestartNeeded();
+            bool restartNeeded = only == null && RestartNeeded();
             // Rule editors keep their state outside edit. They are serialized into it here so the
             // loop below sees them as ordinary config strings.
             if (only == null) { StoreEquipment(); StorePowers(); StoreShips(); plants = JsonConvert.SerializeObject(plantEdits); }
@@ -1280,7 +1280,7 @@ namespace ValheimUnified
                 }
                 Modules.RefreshStates();
                 if (Network.ServerSide) Network.ForceSync();
-                message = PolicyText(restn ? "WorldRestart" : Policy(only ?? "*"));
+                message = PolicyText(restartNeeded ? "WorldRestart" : Policy(only ?? "*"));
             }
             catch
             {
@@ -1905,12 +1905,12 @@ namespace ValheimUnified
                 foreach (GameObject go in ZNetScene.instance.m_prefabs)
                 {
                     if (!go) continue;
-                    MineRock rock = go.GetComponent<MineRock>(); MineRock5 far = go.GetComponent<MineRock5>();
-                    if (!rock && !far) continue;
-                    List<DropTable.DropData> rows = (rock ? rock.m_dropItems : far.m_dropItems)?.m_drops ?? new List<DropTable.DropData>();
+                    MineRock rock = go.GetComponent<MineRock>(); MineRock5 rock5 = go.GetComponent<MineRock5>();
+                    if (!rock && !rock5) continue;
+                    List<DropTable.DropData> rows = (rock ? rock.m_dropItems : rock5.m_dropItems)?.m_drops ?? new List<DropTable.DropData>();
                     List<ItemDrop> drops = rows.Select(delegate (DropTable.DropData d) { return d.m_item ? d.m_item.GetComponent<ItemDrop>() : null; })
                         .Where(delegate (ItemDrop i) { return i; }).ToList();
-                    string raw = rock ? rock.m_name : far.m_name;
+                    string raw = rock ? rock.m_name : rock5.m_name;
                     string name = string.IsNullOrEmpty(raw) ? "" : Local(raw);
                     // An empty name, or one starting with "[", is replaced by the first drop's
                     // name, then by the cleaned prefab id.

@@ -74,7 +74,7 @@ internal static class WorldProfile
                 throw new ArgumentException(Lang.L("Неизвестный или локальный параметр: ") + pair.Key);
             object value = BepInEx.Configuration.TomlTypeConverter.ConvertToValue(pair.Value, entry.SettingType);
             // NaN and infinity are refused even for entries that have no acceptable-value range.
-            if (value is float decimalValue && (float.IsNaN(decimalValue) || float.IsInfinity(decimalValue)))
+            if (value is float number && (float.IsNaN(number) || float.IsInfinity(number)))
                 throw new ArgumentException(Lang.L("Недопустимое число: ") + pair.Key);
             if (entry.Description.AcceptableValues != null && !entry.Description.AcceptableValues.IsValid(value))
                 throw new ArgumentException(Lang.L("Значение вне диапазона: ") + pair.Key);
