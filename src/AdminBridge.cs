@@ -185,7 +185,7 @@ namespace ValheimUnified
 					return admin != null && admin.Instance &&
 						(bool)(admin.Instance.GetType().GetProperty("IsPanelOpen",
 							System.Reflection.BindingFlags.Public |
-							System.Reflection.BindingFlags.Static)?.GetValue(null, null) ?? (object)false);
+							System.Reflection.BindingFlags.Static)?.GetValue(null, null) ?? false);
 				}
 				catch { return false; }
 			}

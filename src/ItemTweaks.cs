@@ -112,7 +112,7 @@ namespace ValheimUnified
         {
             foreach (var lod in lods)
                 foreach (var renderer in lod.renderers)
-                    if ((Object)renderer == (Object)r) return true;
+                    if (renderer == r) return true;
             return false;
         }
     }

@@ -326,9 +326,9 @@ namespace ValheimUnified
             {
                 // The last part may be shorter than 8192 bytes when the byte count is not a
                 // multiple of it.
-                var capturedOffset = offset; var part = new byte[Math.Min(8192, bits.Length - offset)];
+                var part = new byte[Math.Min(8192, bits.Length - offset)];
                 Array.Copy(bits, offset, part, 0, part.Length);
-                var p = Packet("Chunk", map.m_textureSize); p.Write(id); p.Write(capturedOffset); p.Write(part); outgoing.Enqueue(p);
+                var p = Packet("Chunk", map.m_textureSize); p.Write(id); p.Write(offset); p.Write(part); outgoing.Enqueue(p);
             }
             // Only saved pins are sent. Pins with a non-zero owner, which came from others, are
             // sent only when received data is included. At most 1000 are sent.

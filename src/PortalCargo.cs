@@ -121,7 +121,7 @@ static class PortalCargo
    // Only the object's owner marks it as prepared. It must still be near the origin, and the actor
    // must be within 8 m of the origin.
    if(kind=="Prepare") { if(sender!=Network.Server) return; GameObject actor=ZNetScene.instance.FindInstance(trip.Actor); Player p=actor?actor.GetComponent<Player>():null; if(!p||Vector3.Distance(p.transform.position,trip.Origin)>8f) return; foreach(CargoMember m in trip.Members) { ZDO z=ZDOMan.instance.GetZDO(m.UID); if(z==null||!z.IsOwner()) continue; GameObject o=ZNetScene.instance.FindInstance(m.UID); if(o==null||Vector3.Distance(o.transform.position,trip.Origin)>Settings.Get<float>("TeleportAnything","CaptureRange")+6) continue; Vagon t=o.GetComponent<Vagon>(); Character c=o.GetComponent<Character>(); if(m.Cart?t!=null&&t.IsAttached(p)&&CargoAllowed(z,trip.AllItems):c!=null&&Eligible(c,p)) z.Set("VU.CargoPrepared",trip.Token); } return; }
-   if(kind=="Move") { if(sender!=Network.Server) return; var moved=Move(trip); trip.Members=moved; Send(Network.Server,"Moved",trip); return; }
+   if(kind=="Move") { if(sender!=Network.Server) return; trip.Members=Move(trip); Send(Network.Server,"Moved",trip); return; }
    if(kind=="Moved") { if(!Network.ServerSide||!authorized.TryGetValue(trip.Token,out CargoTrip saved)||saved.Actor!=trip.Actor) return; foreach(CargoMember m in trip.Members) { ZDO z=ZDOMan.instance.GetZDO(m.UID); if(z!=null&&z.GetOwner()==sender&&saved.Members.Any(a=>a.UID==m.UID)) saved.Moved.Add(m.UID); } if(saved.Moved.Count==saved.Members.Count) Complete(saved,false); return; }
    // Capture and Arrive are handled only on the host, and only from the peer that controls the
    // actor.

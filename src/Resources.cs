@@ -397,8 +397,7 @@ namespace ValheimUnified
             // A result that is already true stays true, and only the local inventory is extended.
             if (__result || !Player.m_localPlayer || __instance != Player.m_localPlayer.GetInventory()) return;
             if (!Craft() && !Build()) return;
-            bool r = __result;
-            __result = Modules.Try("NearbyResources", () => Resources.CheatedInChests(Player.m_localPlayer, resources), r);
+            __result = Modules.Try("NearbyResources", () => Resources.CheatedInChests(Player.m_localPlayer, resources), __result);
         }
 
         [HarmonyPrefix, HarmonyPatch(typeof(Player), nameof(Player.HaveRequirementItems))]

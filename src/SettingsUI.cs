@@ -387,7 +387,7 @@ namespace ValheimUnified
                 if (GUILayout.Button("A+", GUILayout.Width(44f)))
                     Queue(delegate { SetLocal("MenuScale", Math.Min(200, Settings.Get<int>("General", "MenuScale") + 10)); });
                 if (GUILayout.Button(TopLayout ? Lang.L("Список: сверху") : Lang.L("Список: слева"), GUILayout.Width(150f)))
-                    Queue(delegate { SetLocal("MenuLayout", TopLayout ? (object)MenuLayout.Left : (object)MenuLayout.Top); });
+                    Queue(delegate { SetLocal("MenuLayout", TopLayout ? MenuLayout.Left : MenuLayout.Top); });
                 if (GUILayout.Button(Collapsed ? Lang.L("▸ Развернуть") : Lang.L("◂ Свернуть"), GUILayout.Width(130f)))
                     Queue(delegate { SetLocal("MenuCollapsed", !Collapsed); });
             }

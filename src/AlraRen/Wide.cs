@@ -305,7 +305,7 @@ namespace AlraRen
             {
                 Apply(p, columns);
             }
-            InventoryGui gui = InventoryGui.instance as InventoryGui;
+            InventoryGui gui = InventoryGui.instance;
             if (gui)
             {
                 Layout(gui, columns);
@@ -329,7 +329,7 @@ namespace AlraRen
             {
                 Apply(p, Vanilla);
             }
-            InventoryGui gui = InventoryGui.instance as InventoryGui;
+            InventoryGui gui = InventoryGui.instance;
             if (gui)
             {
                 Layout(gui, Vanilla);
