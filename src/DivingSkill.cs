@@ -50,8 +50,8 @@ namespace ValheimUnified {
       // screens out every other text before the three replacements.
       if (text == null || text.IndexOf("$skill_18940432", StringComparison.Ordinal) < 0) return;
       text = text.Replace("$skill_" + DivingSkill.Id, Lang.L("Подводник"))
-        .Replace("$skill_" + 189404322, Lang.L("Мореход"))
-        .Replace("$skill_" + 189404323, Lang.L("Картограф"));
+        .Replace("$skill_" + ExtraSkills.SailingId, Lang.L("Мореход"))
+        .Replace("$skill_" + ExtraSkills.CartographyId, Lang.L("Картограф"));
     }
   }
 }

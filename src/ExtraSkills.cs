@@ -12,8 +12,8 @@ internal static class ExtraSkills
     /// Must stay equal to the id constants below. Own compares raw ids against those constants, not
     /// against these typed values.
     /// </summary>
-    internal static readonly Skills.SkillType Sailing = (Skills.SkillType)189404322;
-    internal static readonly Skills.SkillType Cartography = (Skills.SkillType)189404323;
+    internal static readonly Skills.SkillType Sailing = (Skills.SkillType)SailingId;
+    internal static readonly Skills.SkillType Cartography = (Skills.SkillType)CartographyId;
 
     internal const int SailingId = 189404322;
     internal const int CartographyId = 189404323;

@@ -224,7 +224,7 @@ namespace ValheimUnified
                     if (!MapTransferRules.Chunk(dimension, offset, bytes)) { Cancel(transfer, Lang.L("Получена неверная часть карты.")); return; }
                     // Chunks is keyed by chunk index, so a repeated offset is neither forwarded
                     // again nor counted twice toward completion.
-                    if (transfer.Chunks.Add(offset / 8192))
+                    if (transfer.Chunks.Add(offset / MapTransferRules.ChunkBytes))
                         Deliver(transfer.To, "Chunk", dimension, q => { q.Write(id); q.Write(offset); q.Write(bytes); });
                 }
                 else if (kind == "DirectPins")
@@ -243,7 +243,7 @@ namespace ValheimUnified
                 else return;
                 // Ceiling division. A byte count of 524288 needs 64 chunks, and 524289 needs 65.
                 // Completion waits for every distinct chunk plus the pins and the end marker.
-                var expectedChunks = (MapTransferRules.ByteCount(dimension) + 8192 - 1) / 8192;
+                var expectedChunks = (MapTransferRules.ByteCount(dimension) + MapTransferRules.ChunkBytes - 1) / MapTransferRules.ChunkBytes;
                 if (transfer.Ended && transfer.Pins && transfer.Chunks.Count == expectedChunks)
                 {
                     Deliver(transfer.To, "End", dimension, q => q.Write(id));
@@ -322,11 +322,11 @@ namespace ValheimUnified
             var received = Settings.Get<bool>("Map", "IncludeReceivedData");
             for (var i = 0; i < map.m_explored.Length; i++)
                 if (map.m_explored[i] || received && map.m_exploredOthers[i]) bits[i / 8] |= (byte)(1 << (i % 8));
-            for (var offset = 0; offset < bits.Length; offset += 8192)
+            for (var offset = 0; offset < bits.Length; offset += MapTransferRules.ChunkBytes)
             {
                 // The last part may be shorter than 8192 bytes when the byte count is not a
                 // multiple of it.
-                var part = new byte[Math.Min(8192, bits.Length - offset)];
+                var part = new byte[Math.Min(MapTransferRules.ChunkBytes, bits.Length - offset)];
                 Array.Copy(bits, offset, part, 0, part.Length);
                 var p = Packet("Chunk", map.m_textureSize); p.Write(id); p.Write(offset); p.Write(part); outgoing.Enqueue(p);
             }

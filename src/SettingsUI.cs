@@ -1127,7 +1127,7 @@ namespace ValheimUnified
 
         static string SkillName(string key)
         {
-            if (key == "Diving" || key == "189404321") return Lang.L("Подводник");
+            if (key == "Diving" || key == DivingSkill.Id.ToString()) return Lang.L("Подводник");
             try { return Localization.instance?.Localize("$skill_" + SkillBonuses.Parse(key).ToString().ToLowerInvariant()) ?? key; }
             catch { return key; }
         }

@@ -202,7 +202,7 @@ namespace ValheimUnified
         /// </summary>
         internal static void BeforeExplore(Minimap current)
         {
-            if ((int)Settings.Get<MapSharingMode>("Map", "SharingMode") == 0 &&
+            if (Settings.Get<MapSharingMode>("Map", "SharingMode") == MapSharingMode.Continuous &&
                 ReferenceEquals(current, Minimap.instance) && current.m_hasGenerated &&
                 current.m_explored != null && Active(out _))
             {
@@ -212,9 +212,9 @@ namespace ValheimUnified
 
         internal static void Explored(Minimap current, Vector3 position, float distance)
         {
-            // Only sharing mode 0 applies. Non-finite input and positions within 1 unit of the
+            // Only Continuous sharing applies. Non-finite input and positions within 1 unit of the
             // origin are ignored.
-            if ((int)Settings.Get<MapSharingMode>("Map", "SharingMode") != 0 ||
+            if (Settings.Get<MapSharingMode>("Map", "SharingMode") != MapSharingMode.Continuous ||
                 !ReferenceEquals(current, Minimap.instance) || !current.m_hasGenerated ||
                 current.m_explored == null || position.sqrMagnitude < 1f ||
                 !DivingSpace.Finite(position.x) || !DivingSpace.Finite(position.y) ||

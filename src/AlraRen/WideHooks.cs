@@ -36,7 +36,7 @@ namespace AlraRen
 			bool? takeInput = null;
 			// Keys 9 to 12 only, capped by the current width; with width 10 only keys 9 and 10 are
 			// checked.
-			for (int key = 9; key <= columns && key <= 12; key++)
+			for (int key = 9; key <= columns && key <= Wide.Most; key++)
 			{
 				if (!Wide.Pressed(key)) continue;
 				// TakeInput is asked at most once per frame, and only once a key is pressed; every
@@ -78,10 +78,10 @@ namespace AlraRen
 			Inventory stock = __instance.m_inventory;
 			// Only graves narrower than 12 whose data changed since the last load are widened;
 			// __state stays 0 for everything else.
-			if (zdo == null || stock == null || stock.m_width >= 12 || zdo.DataRevision == __instance.m_lastRevision || !__instance.GetComponent<TombStone>()) return;
+			if (zdo == null || stock == null || stock.m_width >= Wide.Most || zdo.DataRevision == __instance.m_lastRevision || !__instance.GetComponent<TombStone>()) return;
 			__state = stock.m_width;
 			// Twelve columns during Load so the stored items all have cells to land in.
-			stock.m_width = 12;
+			stock.m_width = Wide.Most;
 		}
 
 		[HarmonyPostfix, HarmonyPatch(typeof(Container), "Load")]
@@ -133,11 +133,11 @@ namespace AlraRen
 		{
 			if (!Wide.On()) return;
 			var bar = __instance.m_elements;
-			if (bar == null || bar.Count <= 8) return;
+			if (bar == null || bar.Count <= Wide.Vanilla) return;
 			bool pad = ZInput.IsGamepadActive();
 			// Element 8 onward are slots 9 and up; labels stay blank on gamepad, and text is only
 			// written when it changes.
-			for (int cell = 8; cell < bar.Count; cell++)
+			for (int cell = Wide.Vanilla; cell < bar.Count; cell++)
 			{
 				GameObject slot = bar[cell].m_go;
 				TMPro.TMP_Text label = slot ? slot.transform.Find("binding")?.GetComponent<TMPro.TMP_Text>() : null;
@@ -153,7 +153,7 @@ namespace AlraRen
 			if (!player || !Wide.On() || __instance.m_inventory == null || __instance.m_inventory != player.GetInventory()) return;
 			var cells = __instance.m_elements;
 			int shown = __instance.m_inventory.GetWidth();
-			for (int cell = 8; cell < shown && cell < cells.Count; cell++)
+			for (int cell = Wide.Vanilla; cell < shown && cell < cells.Count; cell++)
 			{
 				InventoryElement item = cells[cell];
 				TMPro.TMP_Text label = item ? item.transform.Find("binding")?.GetComponent<TMPro.TMP_Text>() : null;
@@ -169,7 +169,7 @@ namespace AlraRen
 			// Pads only the local player's list with row 0; eight returned items and width 12 add
 			// columns 8 to 11.
 			if (!includeEmpty || __result == null || !Player.m_localPlayer || __instance != Player.m_localPlayer.GetInventory()) return;
-			for (int column = __result.Count; column < __instance.m_width && column < 12; column++) __result.Add(__instance.GetItemAt(column, 0));
+			for (int column = __result.Count; column < __instance.m_width && column < Wide.Most; column++) __result.Add(__instance.GetItemAt(column, 0));
 		}
 	}
 }
